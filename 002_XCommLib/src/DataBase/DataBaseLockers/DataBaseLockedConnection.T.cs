@@ -1,0 +1,27 @@
+namespace X.CommLib.DataBase.DataBaseLockers
+{
+    /// <summary>
+    /// A typed view of a locked connection. T must be a type that converts to IDbConnection, or the
+    /// constructor throws InvalidCastException.
+    /// </summary>
+    public class BradeNiaDataLockedBaseConnection<T> : DataBaseLockedConnection
+    {
+        public BradeNiaDataLockedBaseConnection(T dbConnection, DataBaseLockerFactory baseLockerFactory, bool createReadLock)
+            : base((System.Data.IDbConnection) (object) dbConnection, baseLockerFactory, createReadLock)
+        {
+        }
+
+        public T GetConnection(bool open)
+        {
+            var connection = Connection;
+            if (open)
+            {
+                // Open is called on every call with open set to true, so asking for an opened
+                // connection twice on a connection that is already open fails.
+                connection.Open();
+            }
+
+            return (T) (object) Connection;
+        }
+    }
+}

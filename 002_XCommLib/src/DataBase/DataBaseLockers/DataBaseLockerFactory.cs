@@ -1,0 +1,34 @@
+using X.CommLib.Threader;
+
+namespace X.CommLib.DataBase.DataBaseLockers
+{
+    /// <summary>
+    /// One lock per factory instance. Recursion is allowed so that a thread already holding a lock
+    /// can take a nested one without deadlocking.
+    /// </summary>
+    public class DataBaseLockerFactory
+    {
+        #region Fields
+
+        private readonly ReaderWriterLockSlim _dbReaderWriterLock =
+            new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
+
+        #endregion
+
+        #region Public Methods and Operators
+
+        public DataBaseLocker CreateDBReaderLock()
+        {
+            var dbReaderLocker = new DataBaseLocker(true, _dbReaderWriterLock);
+            return dbReaderLocker;
+        }
+
+        public DataBaseLocker CreateDBWriterLock()
+        {
+            var dataBaseWriterLocker = new DataBaseLocker(false, _dbReaderWriterLock);
+            return dataBaseWriterLocker;
+        }
+
+        #endregion
+    }
+}
