@@ -1,5 +1,8 @@
 namespace X.CommLib.AccountStorages
 {
+    /// <summary>
+    /// 帐号保存
+    /// </summary>
     public interface IAccountStorage
     {
         /// <summary>
@@ -18,6 +21,9 @@ namespace X.CommLib.AccountStorages
         /// 保存账号
         /// </summary>
         bool SaveAccount { get; set; }
+        /// <summary>
+        /// 保存帐号
+        /// </summary>
         void Save();
     }
 

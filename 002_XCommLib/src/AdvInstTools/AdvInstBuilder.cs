@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Microsoft.Win32;
-using X.CommLib.Extension;
+using X.CommLib.VisualStudioTools;
 using X.CommLib.Logs;
 using X.CommLib.Miscellaneous;
 using X.CommLib.Threader;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using X.CommLib.Miscellaneous;
 
 namespace X.CommLib.ChmBuilders
 {

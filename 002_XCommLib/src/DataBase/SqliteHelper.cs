@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Data.SQLite;
-using X.CommLib.Configs;
 using X.CommLib.DataBase;
 using X.CommLib.DbTools;
 

@@ -1,5 +1,4 @@
 using System.Data.SQLite;
-using X.CommLib.Utils;
 
 namespace X.CommLib.DataBase
 {

@@ -28,8 +28,8 @@ namespace X.CommLib.Logs
 
         public static void PostLoggingMessage(LoggingEventHandler eventHandler, object sender, string msg, Exception error = null)
         {
-            // The type follows from the error: none gives Message, otherwise Exception.
-            PostLoggingMessage(eventHandler, sender, error == null ? LoggingType.Message : LoggingType.Exception, msg, error);
+            // The type follows from the error: none gives Log, otherwise Error.
+            PostLoggingMessage(eventHandler, sender, error == null ? LoggingType.Log : LoggingType.Error, msg, error);
         }
 
         public static void PostLoggingMessage(LoggingEventHandler eventHandler, object sender, LoggingEventArgs e)
@@ -77,7 +77,7 @@ namespace X.CommLib.Logs
 
         protected void PostLoggingMessage(string message, Exception error = null)
         {
-            PostLoggingMessage(error == null ? LoggingType.Message : LoggingType.Exception, message, error);
+            PostLoggingMessage(error == null ? LoggingType.Log : LoggingType.Error, message, error);
         }
 
         protected void PostLoggingMessage(LoggingType loggingType, string message, Exception error = null)

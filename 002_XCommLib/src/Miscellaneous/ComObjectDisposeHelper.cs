@@ -3,7 +3,7 @@ namespace X.CommLib.Miscellaneous
     /// <summary>
     /// 对象回首
     /// </summary>
-    public class ComObjectDisposeHelper
+    public static class ComObjectDisposeHelper
     {
         /// <summary>
         /// 释放com对象资源
@@ -11,7 +11,7 @@ namespace X.CommLib.Miscellaneous
         /// <param name="obj"></param>
         /// 收集、等待回收并释放
 
-        public static void DisposeObject(object obj)
+        public static void DisposeObject(this object obj)
         {
             if (obj == null) return;
 
@@ -30,7 +30,7 @@ namespace X.CommLib.Miscellaneous
         /// 释放com对象资源
         /// </summary>
         /// <param name="obj"></param>
-        public static void ReleaseObject(object obj)
+        public static void ReleaseObject(this object obj)
         {
             if (obj == null) return;
             try

@@ -4,9 +4,9 @@ using System.Text;
 
 namespace X.CommLib.Office
 {
-	public class StringExtension
+	public static class StringExtension
 	{
-		public static bool IsNullOrWhiteSpace(string value)
+		public static bool IsNullOrWhiteSpace(this string value)
 		{
 			if (value == null) return true;
 
@@ -72,7 +72,7 @@ namespace X.CommLib.Office
 			return string.Compare(strA, strB, StringComparison.OrdinalIgnoreCase);
 		}
 
-		public static bool Same(string strA, string strB, bool ignoreCase = false)
+		public static bool Same(this string strA, string strB, bool ignoreCase = false)
 		{
 			if (ignoreCase) return CompareOrdinalIgnoreCase(strA, strB) == 0;
 

@@ -9,6 +9,7 @@ namespace X.CommLib.VisualStudioTools
         public BuildFaildException() { }
         public BuildFaildException(string message) : base(message) { }
         public BuildFaildException(string message, Exception inner) : base(message, inner) { }
+        public BuildFaildException(string message, BuildResult result) : base(message) { BuildResult = result.ToString(); }
         protected BuildFaildException(
           SerializationInfo info,
           StreamingContext context)
@@ -22,6 +23,33 @@ namespace X.CommLib.VisualStudioTools
         {
             get;
             set;
+        }
+    }
+}
+
+namespace X.CommLib.VisualStudioTools
+{
+    /// <summary>
+    /// 一次工具运行的结果
+    /// </summary>
+    public class BuildResult
+    {
+        public string FileName { get; set; }
+
+        public string Config { get; set; }
+
+        public string Arguments { get; set; }
+
+        public string Description { get; set; }
+
+        public bool HasDescription
+        {
+            get { return !string.IsNullOrEmpty(Description); }
+        }
+
+        public override string ToString()
+        {
+            return string.Format("{0} {1}{2}{3}", FileName, Arguments, Environment.NewLine, Description);
         }
     }
 }

@@ -1,0 +1,6 @@
+namespace X.CommLib.DataBase
+{
+    public interface ISqlTools
+    {
+    }
+}

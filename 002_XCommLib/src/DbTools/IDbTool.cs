@@ -1,0 +1,6 @@
+namespace X.CommLib.DbTools
+{
+    public interface IDbTool
+    {
+    }
+}

@@ -1,0 +1,25 @@
+using System.Drawing;
+
+namespace X.CommLib.Properties
+{
+    /// <summary>
+    /// 嵌入的图标和图片
+    /// </summary>
+    internal static class Resources
+    {
+        internal static Icon Console
+        {
+            get { return new Icon(typeof(Resources).Assembly.GetManifestResourceStream(typeof(Resources), "Console.ico")); }
+        }
+
+        internal static Bitmap Console16
+        {
+            get { return new Bitmap(typeof(Resources).Assembly.GetManifestResourceStream(typeof(Resources), "Console16.png")); }
+        }
+
+        internal static Bitmap exit16
+        {
+            get { return new Bitmap(typeof(Resources).Assembly.GetManifestResourceStream(typeof(Resources), "exit16.png")); }
+        }
+    }
+}
