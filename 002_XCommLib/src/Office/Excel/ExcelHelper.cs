@@ -426,7 +426,7 @@ namespace X.CommLib.Office.Excel
 
         public static Excel.ChartObject CreateChart(Excel.Worksheet workSheet, Excel.XlChartType chartType, int yColumn, int xColumn, bool firstIsHead, int x, int y, int width, int height)
         {
-            var chartObject = AddChartObject(workSheet, chartType, 0, 0, width, height);
+            var chartObject = AddChartObject(workSheet, chartType, x, y, width, height);
             CleanChartSeries(chartObject.Chart);
 
             SetChartSeries(chartObject.Chart, null, CreateSeriesInfo(workSheet, yColumn, xColumn, firstIsHead, false));
@@ -437,7 +437,7 @@ namespace X.CommLib.Office.Excel
 
         public static Excel.ChartObject CreateChart(Excel.Worksheet workSheet, Excel.XlChartType chartType, int yColumn1, int yColumn2, int xColumn, bool firstIsHead, int x, int y, int width, int height)
         {
-            var chartObject = AddChartObject(workSheet, chartType, 0, 0, width, height);
+            var chartObject = AddChartObject(workSheet, chartType, x, y, width, height);
             CleanChartSeries(chartObject.Chart);
 
             SetChartSeries(chartObject.Chart, null,
@@ -487,8 +487,8 @@ namespace X.CommLib.Office.Excel
 
         private static void SetFont1(Excel.Range range, string fontName, int fontSize)
         {
-            range.Font.Name = "微软雅黑";
-            range.Font.Size = 9;
+            range.Font.Name = fontName;
+            range.Font.Size = fontSize;
         }
     }
 
