@@ -177,20 +177,9 @@ namespace X.CommLib.DbTools
                     throw new ApplicationException(string.Format("请将自增列{0}设置为主键", column.ColumnName));
                 }
             }
-            var createSql=base.GenerateCreateColumnsSql(columns, primaryKeyNames);
-            //创建Unique键
-            var uniqueCoumns = Array.FindAll(columns, column => column.Unique && !column.AutoIncrement); 
-            var uniques = Array.ConvertAll(uniqueCoumns, column => { 
-                return string.Format("UNIQUE KEY {0} ({0})", FormatColumnName(column.ColumnName)); 
-            });
-            if (uniques.Length > 0)
-            {
-                var allCrtSql = new string[createSql.Length + uniques.Length];
-                createSql.CopyTo(allCrtSql, 0);
-                uniques.CopyTo(allCrtSql, createSql.Length);
-                createSql = allCrtSql;
-            }
-            return createSql;
+            // Unique columns already carry UNIQUE in their own definition, which MySQL keeps as a
+            // UNIQUE KEY of the column's name; a second UNIQUE KEY clause of that name is refused.
+            return base.GenerateCreateColumnsSql(columns, primaryKeyNames);
         }
 
         /// <summary>
