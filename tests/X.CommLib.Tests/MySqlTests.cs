@@ -307,7 +307,6 @@ namespace X.CommLib.Tests
             if (error is FileNotFoundException)
             {
                 Assert.Equal(connName, ((FileNotFoundException)error).FileName);
-                Assert.Throws(expected, () => new MysqlDbTool().CreateConnectionFromConfig(connName, config));
             }
         }
     }

@@ -1078,7 +1078,7 @@ namespace X.CommLib.DbTools {
         #endregion protected
 
         #region private
-        protected static ConnectionStringSettings GetConnectionString(string connName, string configPath = null)
+        private static ConnectionStringSettings GetConnectionString(string connName, string configPath = null)
         {
             var config = AppConfigReader.LoadConfiguration(configPath);
             // A name missing from the config is reported as FileNotFoundException, with the name
@@ -1141,9 +1141,9 @@ namespace X.CommLib.DbTools {
 
         public new TConnection CreateConnectionFromConfig(string connName, string configPath = null)
         {
-            // Looked up as in the base method: configPath, or the application's own configuration
-            // when null; an unknown name throws FileNotFoundException.
-            var connectionString = DbHelper.GetConnectionString(connName, configPath);
+            // This reads configPath, or the application's own configuration when null. An unknown
+            // name gives a null entry here, unlike the base method, which throws a clear exception.
+            var connectionString = AppConfigReader.LoadConfiguration(configPath).ConnectionStrings.ConnectionStrings[connName];
             return CreateConnection(connectionString.ConnectionString);
         }
 
