@@ -44,8 +44,9 @@ SQL
     echo "MariaDB on $HOST:$PORT, database $DB, user $USER_NAME"
     ;;
 stop)
-    [ -f "$DIR/mysqld.pid" ] && kill "$(cat "$DIR/mysqld.pid")" 2>/dev/null || true
-    for _ in $(seq 30); do [ -S "$SOCK" ] || break; sleep 1; done
+    pid=$(cat "$DIR/mysqld.pid" 2>/dev/null) || exit 0
+    kill "$pid" 2>/dev/null || true
+    for _ in $(seq 30); do kill -0 "$pid" 2>/dev/null || break; sleep 1; done
     ;;
 *)
     echo "usage: $0 start|stop" >&2; exit 2
