@@ -1141,10 +1141,9 @@ namespace X.CommLib.DbTools {
 
         public new TConnection CreateConnectionFromConfig(string connName, string configPath = null)
         {
-            // This reads only the application's default configuration and ignores configPath. An
-            // unknown name gives a null entry here, unlike the base method, which throws a clear
-            // exception.
-            var connectionString = System.Configuration.ConfigurationManager.ConnectionStrings[connName];
+            // This reads configPath, or the application's own configuration when null. An unknown
+            // name gives a null entry here, unlike the base method, which throws a clear exception.
+            var connectionString = AppConfigReader.LoadConfiguration(configPath).ConnectionStrings.ConnectionStrings[connName];
             return CreateConnection(connectionString.ConnectionString);
         }
 
