@@ -70,14 +70,15 @@ namespace X.CommLib.Miscellaneous
             _startFlag = startFlag;
             _splitFlag = splitFlag;
 
-            // Only AppPath depends on this check. AddArgs below enumerates args directly, so a
-            // null array throws there.
+            // Only the program path, kept apart from the arguments, depends on this check. AddArgs
+            // below enumerates args directly, so a null array throws there.
             if (args != null && args.Length > 0)
             {
                 if (headIsPath)
                 {
                     // 第一位为程序路径
                     AppPath = args[0];
+                    args = args.Skip(1).ToArray();
                 }
             }
 
@@ -223,10 +224,10 @@ namespace X.CommLib.Miscellaneous
                 return new string('\\', match.Value.Length * 2);
             });
 
-            // Only values containing a space are wrapped in quotes. Trailing backslashes were
-            // doubled first so they do not escape the closing quote, e.g. C:\My Dir\ becomes
-            // "C:\My Dir\\".
-            return endQuote.IndexOf(" ", StringComparison.Ordinal) == -1 ? endQuote : string.Format("\"{0}\"", endQuote);
+            // Only values containing a space are wrapped in quotes. Only then are the trailing
+            // backslashes doubled, so they do not escape the closing quote, e.g. C:\My Dir\
+            // becomes "C:\My Dir\\".
+            return endQuote.IndexOf(" ", StringComparison.Ordinal) == -1 ? value : string.Format("\"{0}\"", endQuote);
         }
 
         public override string ToString()

@@ -46,6 +46,7 @@ namespace X.CommLib.Miscellaneous
         public void SaveToXmlFile(string path)
         {
             var serializer = new XmlSerializer(_obj.GetType());
+            IO.DirectoryHelper.CreateDirectoryFromFilePath(path);
             using (var stream = File.Create(path))
             {
                 serializer.Serialize(stream, _obj);
@@ -93,6 +94,7 @@ namespace X.CommLib.Miscellaneous
 
         public void SaveToJsonFile(string path, JsonSerializerSettings settings)
         {
+            IO.DirectoryHelper.CreateDirectoryFromFilePath(path);
             File.WriteAllText(path, JsonConvert.SerializeObject(_obj, settings));
         }
 

@@ -47,7 +47,7 @@ namespace X.CommLib.Securities
             switch (type)
             {
                 case ProviderType.Dpapi:
-                    plainName = "DPAPIProtectedConfigurationProvider";
+                    plainName = "DataProtectionConfigurationProvider";
                     break;
                 case ProviderType.Rsa:
                     plainName = "RSAProtectedConfigurationProvider";
