@@ -12,17 +12,10 @@ namespace X.CommLib.Tests
 {
     public class ConfigStorageTests
     {
-        static string NewDir()
-        {
-            var dir = Path.Combine(Path.GetTempPath(), "xcfg" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
         /// <summary>A program file and its .config beside it; returns the .config path.</summary>
         static string NewConfig()
         {
-            var exe = Path.Combine(NewDir(), "prog.exe");
+            var exe = Path.Combine(MiscHelperTests.NewDir(), "prog.exe");
             File.WriteAllText(exe, "");
             File.WriteAllText(exe + ".config",
                 "<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><appSettings>" +
@@ -101,7 +94,7 @@ namespace X.CommLib.Tests
         [Fact]
         public void LoadConfigurationNeedsAConfigBesideItsFile()
         {
-            var dir = NewDir();
+            var dir = MiscHelperTests.NewDir();
             Assert.Throws<NotSupportedException>(() => AppConfigReader.LoadConfiguration(Path.Combine(dir, "prog.exe")));
             Assert.Throws<FileNotFoundException>(() => new AppConfigReader(Path.Combine(dir, "prog.exe.config")));
             Assert.Throws<ApplicationException>(() => AppConfigReader.LoadConfiguration(Path.Combine(dir, ".config")));
@@ -139,7 +132,7 @@ namespace X.CommLib.Tests
         [Fact]
         public void JsonDatasSaveAndLoadWithTheirTypes()
         {
-            var file = Path.Combine(NewDir(), "sub", "data.json");
+            var file = Path.Combine(MiscHelperTests.NewDir(), "sub", "data.json");
             var data = new Data();
             data.Initialize(file);
             var when = new DateTime(2020, 1, 2, 3, 4, 5);
@@ -196,7 +189,7 @@ namespace X.CommLib.Tests
         [Fact]
         public void XmlValueReaderReadsBelowItsRoot()
         {
-            var path = Path.Combine(NewDir(), "a.xml");
+            var path = Path.Combine(MiscHelperTests.NewDir(), "a.xml");
             File.WriteAllText(path, "<root><items count=\"2\"><item> one </item><item>2</item><empty/></items></root>");
             var reader = new XmlValueReader(path, "/root/items");
 

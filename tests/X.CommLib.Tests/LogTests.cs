@@ -14,13 +14,6 @@ namespace X.CommLib.Tests
 {
     public class LogTests
     {
-        static string NewDir()
-        {
-            var dir = Path.Combine(Path.GetTempPath(), "xlog" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
         static string Read(string path)
         {
             using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -30,7 +23,7 @@ namespace X.CommLib.Tests
         [Fact]
         public void ResourceConfigWithLogPathWritesEachTypeAtItsLevel()
         {
-            var dir = NewDir();
+            var dir = MiscHelperTests.NewDir();
             LogHelper.SetLogPath(dir);
             LogHelper.ConfigureLog4Net(typeof(LogTests), "LogTests.config");
             var path = LogHelper.GetRollingFileAppenderFilePath();
@@ -63,7 +56,7 @@ namespace X.CommLib.Tests
         [Fact]
         public void FileConfigRecordsAppAndSystemInfo()
         {
-            var dir = NewDir();
+            var dir = MiscHelperTests.NewDir();
             var config = Path.Combine(dir, "log.config");
             using (var stream = typeof(LogTests).Assembly.GetManifestResourceStream(typeof(LogTests), "LogTests.config"))
                 File.WriteAllText(config, new StreamReader(stream).ReadToEnd().Replace("%property{LogPath}", dir));
@@ -88,7 +81,7 @@ namespace X.CommLib.Tests
         [Fact]
         public void DeleteLogFilesKeepsTheLastNames()
         {
-            var dir = NewDir();
+            var dir = MiscHelperTests.NewDir();
             for (int i = 10; i < 30; i++)
                 File.WriteAllText(Path.Combine(dir, "2020-01-" + i + ".log"), "");
             File.WriteAllText(Path.Combine(dir, "2000.txt"), "");
@@ -149,7 +142,7 @@ namespace X.CommLib.Tests
         public void ParserReadsRecordsInTheFileEncoding(string name, bool bom, bool given)
         {
             var encoding = Encoding.GetEncoding(name);
-            var path = Path.Combine(NewDir(), "a.log");
+            var path = Path.Combine(MiscHelperTests.NewDir(), "a.log");
             var bytes = encoding.GetBytes(LogText);
             File.WriteAllBytes(path, bom ? encoding.GetPreamble().Concat(bytes).ToArray() : bytes);
 

@@ -16,7 +16,8 @@ namespace X.CommLib.Tests
 {
     public class MiscHelperTests
     {
-        static string NewDir()
+        /// <summary>A new empty folder under the temp folder, for one test.</summary>
+        internal static string NewDir()
         {
             var dir = Path.Combine(Path.GetTempPath(), "xmisc" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
