@@ -296,9 +296,11 @@ namespace X.CommLib.DbTools {
                     // This repeats the assignment RunSqlCommand already made. No transaction is
                     // passed to RunSqlCommand here, so the transaction is set only by this line.
                     command.Transaction = transaction;
-                    // where is passed here even when it is null, and SetCommandParameters iterates
-                    // it without a null check.
-                    SetCommandParameters(command, where, "org");
+                    // Condition parameters are bound only when there are conditions.
+                    if (where != null)
+                    {
+                        SetCommandParameters(command, where, "org");
+                    }
                     return command.ExecuteNonQuery();
                 });
         }
@@ -889,10 +891,12 @@ namespace X.CommLib.DbTools {
                     // positions, must match the text, so providers that bind by position would
                     // depend on this order.
                     SetCommandParameters(command, values);
-                    // This runs only after the null check above was skipped for the text. A null
-                    // where reaches foreach inside SetCommandParameters, so callers without
-                    // conditions should pass an empty dictionary.
-                    SetCommandParameters(command, where, "org");
+                    // Condition parameters are bound only when there are conditions, so a null
+                    // where updates every row.
+                    if (where != null)
+                    {
+                        SetCommandParameters(command, where, "org");
+                    }
 
                     return command.ExecuteNonQuery();
                 });
