@@ -121,8 +121,10 @@ namespace X.CommLib.Tests
         [Fact]
         public void StopAbortsAWorkerThatDoesNotStop()
         {
-            var watched = new Watched(p => { while (true) Thread.Sleep(20); });
+            var started = new CountdownEvent(2);
+            var watched = new Watched(p => { started.Signal(); while (true) Thread.Sleep(20); });
             watched.Threader.StartThreads(0, 2);
+            Assert.True(started.Wait(5000));
             watched.Threader.StopThreads(false, TimeSpan.FromMilliseconds(200));
             watched.Threader.Join();
 
