@@ -49,13 +49,13 @@ namespace X.CommLib.Consoles
 
             Encoding encoding = Encoding.Default;
             // Cuts the text to the window width in bytes of the default code page, not in
-            // characters. If the text is shorter, the zero bytes that fill the rest of the array
-            // clear the remains of any longer earlier text.
+            // characters. If the text is shorter, the rest of the array is zero bytes, written as
+            // blanks, which clear the remains of any longer earlier text (a terminal skips zeros).
             byte[] bytes = encoding.GetBytes(message);
             int len = Console.WindowWidth;
             byte[] copyed = new byte[len];
             Array.Copy(bytes, copyed, copyed.Length > bytes.Length ? bytes.Length : copyed.Length);
-            return encoding.GetString(copyed);
+            return encoding.GetString(copyed).Replace('\0', ' ');
         }
     }
 }
