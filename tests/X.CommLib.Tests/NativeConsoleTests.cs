@@ -146,7 +146,11 @@ namespace X.CommLib.Tests
             }
             finally
             {
-                foreach (var p in new[] { child, tray, xvfb }.Where(p => p != null && !p.HasExited)) p.Kill();
+                foreach (var p in new[] { child, tray, xvfb }.Where(p => p != null && !p.HasExited))
+                {
+                    Run("kill", p.Id.ToString()); // SIGTERM: Xvfb removes its lock and socket
+                    if (!p.WaitForExit(5000)) p.Kill();
+                }
             }
         }
 
