@@ -17,6 +17,7 @@ namespace X.CommLib.Tests
     /// (Advanced Installer, .NET Reactor, MSBuild through `windir`), the hhc.exe stand-in beside the
     /// tests and the real FreeFileSync.
     /// </summary>
+    [Collection("windir")]
     public class ToolHostTests : IDisposable
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "ToolHostTests", Path.GetRandomFileName());
