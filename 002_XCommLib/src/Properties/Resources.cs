@@ -1,4 +1,5 @@
 using System.Drawing;
+using X.CommLib.AssemblyLoaders;
 
 namespace X.CommLib.Properties
 {
@@ -9,17 +10,17 @@ namespace X.CommLib.Properties
     {
         internal static Icon Console
         {
-            get { return new Icon(typeof(Resources).Assembly.GetManifestResourceStream(typeof(Resources), "Console.ico")); }
+            get { return new Icon(AssemblyResource.LoadAssemblyStream(typeof(Resources), "Console.ico")); }
         }
 
         internal static Bitmap Console16
         {
-            get { return new Bitmap(typeof(Resources).Assembly.GetManifestResourceStream(typeof(Resources), "Console16.png")); }
+            get { return new Bitmap(AssemblyResource.LoadAssemblyStream(typeof(Resources), "Console16.png")); }
         }
 
         internal static Bitmap exit16
         {
-            get { return new Bitmap(typeof(Resources).Assembly.GetManifestResourceStream(typeof(Resources), "exit16.png")); }
+            get { return new Bitmap(AssemblyResource.LoadAssemblyStream(typeof(Resources), "exit16.png")); }
         }
     }
 }
