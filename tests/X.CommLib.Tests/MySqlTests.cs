@@ -196,6 +196,39 @@ namespace X.CommLib.Tests
         }
 
         [Fact]
+        public void IndexesOnTwoTablesAreCreatedAndTheTablesListed()
+        {
+            WithTable((tool, conn, first) => WithTable((_, __, second) =>
+            {
+                foreach (var table in new[] { first, second })
+                {
+                    tool.CreateTable(conn, table, new[] { tool.CreateDataColumn("Age", typeof(int)) }, null);
+                }
+                Assert.True(tool.CreateIndex(conn, "ix_" + first, first, new[] { "Age" }));
+                new MySqlTools().CreateCreateIndex(conn, "ix_" + second, second, "Age");
+
+                Assert.True(tool.UserIndexIsExist(conn, "ix_" + first));
+                Assert.True(tool.UserIndexIsExist(conn, "ix_" + second));
+                Assert.Contains(first, tool.GetUserTableNames(conn));
+                Assert.Contains(second, tool.GetUserTableNames(conn));
+            }));
+        }
+
+        [Fact]
+        public void MySqlToolsInsertsAndUpdatesWithTheServersQuoting()
+        {
+            WithTable((tool, conn, table) =>
+            {
+                var tools = new MySqlTools();
+                tools.CreateDataTable(conn, table, new[] { tools.CreateDataColumn("Name", typeof(string), null, true, 16),
+                    tools.CreateDataColumn("Qty", typeof(int), null, true), tools.CreateDataColumn("Flag", typeof(bool), true) }, null);
+                Assert.Equal(1, tools.InsertData(conn, table, new Dictionary<string, object> { { "Name", "a" }, { "Qty", 1 } }));
+                Assert.Equal(1, tools.UpdateData(conn, table, Row("Qty", 2), Row("Name", "a")));
+                Assert.Equal("a|2|1", tool.ExecuteScalar<string>("SELECT CONCAT_WS('|', Name, Qty, Flag) FROM `" + table + "`", conn));
+            });
+        }
+
+        [Fact]
         public void AutoCreateDataTableCreatesThenAddsOnlyNewColumns()
         {
             WithTable((tool, conn, table) =>

@@ -285,12 +285,16 @@ namespace X.CommLib.Tests
         [Fact]
         public void CreateIndexCreatesOnceAndIsFound()
         {
-            using (var connection = People())
+            using (var connection = People("a"))
             {
                 Assert.False(_tool.UserIndexIsExist(connection, "IX_Age"));
-                Assert.True(_tool.CreateIndex(connection, "IX_Age", "People", new[] { "Age" }, false));
+                Assert.True(_tool.CreateIndex(connection, "IX_Age", "People", new[] { "Age" }));
                 Assert.False(_tool.CreateIndex(connection, "IX_Age", "People", new[] { "Age" }, false));
                 Assert.True(_tool.UserIndexIsExist(connection, "IX_Age"));
+
+                // The index is not unique: a second row with the same default Age is accepted.
+                _tool.InsertTableData(connection, "People", new Dictionary<string, object> { { "Name", "b" } });
+                Assert.Equal(2L, Count(connection, "People"));
             }
         }
 
@@ -427,6 +431,23 @@ namespace X.CommLib.Tests
             }
         }
 
+        [Fact]
+        public void OutputDBSchemaWritesEachCollectionToTheConsole()
+        {
+            var output = new StringWriter();
+            var console = Console.Out;
+            using (var connection = People())
+            {
+                Console.SetOut(output);
+                try { DataBaseTools.OutputDBSchema(connection); }
+                finally { Console.SetOut(console); }
+            }
+            var lines = output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+            Assert.Contains("Tables", lines);
+            Assert.Contains(lines, line => line.Contains("TABLE_NAME[System.String]"));
+            Assert.Contains(lines, line => line.Split('\t').Contains("People"));
+        }
+
         [Theory]
         [InlineData(false, false)]
         [InlineData(false, true)]
@@ -501,6 +522,26 @@ namespace X.CommLib.Tests
             var writer = Task.Run(() => factory.RunSql((c, t) => new SQLiteCommand("DELETE FROM T", c, t).ExecuteNonQuery(), false));
             Assert.True(writer.Wait(10000));
             Assert.Equal(1, writer.Result);
+        }
+
+        [Fact]
+        public void LockedFactoryReadsDatesWrittenBySqliteDbTool()
+        {
+            var born = new DateTime(2020, 5, 6, 7, 8, 9);
+            using (var connection = People())
+            {
+                _tool.InsertTableData(connection, "People", new Dictionary<string, object> { { "Born", born } });
+            }
+            var factory = new SqliteLockedConnectionFactory(PathOf("t.db"), "pw");
+            Assert.Equal(born, factory.RunSQlCommand(command =>
+            {
+                command.CommandText = "SELECT Born FROM People";
+                using (var reader = command.ExecuteReader())
+                {
+                    reader.Read();
+                    return reader.GetDateTime(0);
+                }
+            }));
         }
 
         [Fact]

@@ -11,6 +11,11 @@ namespace X.CommLib.DataBase
     /// </summary>
     public class MySqlTools : SqlTools
     {
+        protected override DbHelper CreateDbHelper()
+        {
+            return new MysqlDbTool();
+        }
+
         /// <summary>
         /// Builds a sample table; it is not called anywhere in this class.
         /// </summary>

@@ -7,7 +7,7 @@ using X.CommLib.DbTools;
 namespace X.CommLib.DataBase
 {
     /// <summary>
-    /// Each member forwards to a new DbHelper.
+    /// Each member forwards to the DbHelper that CreateDbHelper returns.
     /// </summary>
     [Obsolete("不再推荐使用")]
     public abstract class SqlTools : ISqlTools
@@ -15,11 +15,16 @@ namespace X.CommLib.DataBase
        public abstract void CreateDataTable(System.Data.Common.DbConnection conn, string tableName, DataColumn[] columns,
             string[] primaryKeys);
 
+        protected virtual DbHelper CreateDbHelper()
+        {
+            return new DbHelper();
+        }
+
         public DataColumn CreateDataColumn(string name, Type dataType, object defaultValue = null, bool allowDbNull = false,
             int? length = null,
             bool unique = false)
         {
-            var dbHelper = new DbHelper();
+            var dbHelper = CreateDbHelper();
             // The final false is the last DbHelper.CreateDataColumn argument, which this wrapper
             // does not expose.
             return dbHelper.CreateDataColumn(name, dataType, defaultValue, allowDbNull,length,unique,false);
@@ -27,7 +32,7 @@ namespace X.CommLib.DataBase
 
         public void CreateCreateIndex(System.Data.Common.DbConnection conn, string idxName, string tableName, params string[] columnNames)
         {
-            var dbHelper = new DbHelper();
+            var dbHelper = CreateDbHelper();
             dbHelper.CreateIndex(conn, idxName, tableName, columnNames);
         }
 
@@ -37,19 +42,19 @@ namespace X.CommLib.DataBase
 
         public string ReadDataString(DbDataReader reader, string key, string defVal = null)
         {
-            var dbHelper = new DbHelper();
+            var dbHelper = CreateDbHelper();
             return dbHelper.ReadDataString(reader, key, defVal);
         }
 
         public T ReadDataValue<T>(DbDataReader reader, string key, T defVal = default(T))
         {
-            var dbHelper = new DbHelper();
+            var dbHelper = CreateDbHelper();
             return dbHelper.ReadDataValue(reader, key, defVal);
         }
 
         public T ReadDataValue<T>(DbDataReader reader, int ordinal, T defVal = default(T))
         {
-            var dbHelper = new DbHelper();
+            var dbHelper = CreateDbHelper();
             return dbHelper.ReadDataValue(reader, ordinal, defVal);
         }
         #endregion
@@ -70,7 +75,7 @@ namespace X.CommLib.DataBase
                 throw new NotSupportedException("改版后不再支持事务，请确认");
             }
 
-            var dbHelper = new DbHelper();
+            var dbHelper = CreateDbHelper();
            // values holds column-to-value pairs to set. where holds column-to-constant pairs that
            // rows must match.
            return dbHelper.UpdateTableData(conn, tableName, values,where, null);
@@ -83,7 +88,7 @@ namespace X.CommLib.DataBase
                 throw new NotSupportedException("改版后不再支持事务，请确认");
             }
 
-            var dbHelper = new DbHelper();
+            var dbHelper = CreateDbHelper();
             return dbHelper.InsertTableData(conn, tableName, values, null);
         }
 #endregion

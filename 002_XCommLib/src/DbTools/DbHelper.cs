@@ -67,17 +67,22 @@ namespace X.CommLib.DbTools {
         public static void ShowUserTableInfo(string title, DataTable dataTable)
         {
 
+            Console.WriteLine(title);
+            var columnTexts = new List<string>();
             foreach (DataColumn dataColumn in dataTable.Columns)
             {
-                string.Format("{0}[{1}]", dataColumn.ColumnName, dataColumn.DataType);
+                columnTexts.Add(string.Format("{0}[{1}]", dataColumn.ColumnName, dataColumn.DataType));
             }
+            Console.WriteLine(string.Join("\t", columnTexts));
 
             foreach (DataRow r in dataTable.Rows)
             {
+                var values = new List<string>();
                 foreach (DataColumn c in dataTable.Columns)
                 {
+                    values.Add(r[c].ToString());
                 }
-
+                Console.WriteLine(string.Join("\t", values));
             }
         }
         #endregion static_method
@@ -176,7 +181,7 @@ namespace X.CommLib.DbTools {
         /// <returns>如果指定索引已存在则返回真否则返回假</returns>
         public bool CreateIndex(DbConnection connection, string indexName, string tableName, string[] columnNames, DbTransaction transaction = null)
         {
-            return CreateIndex(connection, indexName, tableName, columnNames, true, transaction);
+            return CreateIndex(connection, indexName, tableName, columnNames, false, transaction);
         }
 
         /// <summary>
@@ -443,9 +448,7 @@ namespace X.CommLib.DbTools {
         /// <returns></returns>
         public string GenerateCreateIndexSql(string indexName, string tableName, string[] columnNames, bool unique = true)
         {
-            // These brackets are fixed and do not go through FormatColumnName, so subclasses that
-            // change quoting still get [ ] around index columns.
-            var columnNames2 = Array.ConvertAll(columnNames, (name) => string.Format("[{0}]", name));
+            var columnNames2 = Array.ConvertAll(columnNames, FormatColumnName);
             var columnNamesTextWithBracket = string.Join(", ", columnNames2);
             // When not unique, an empty string fills slot 3, leaving "CREATE  INDEX" with a double
             // space, which SQL accepts.
@@ -639,9 +642,7 @@ namespace X.CommLib.DbTools {
             try
             {
                 var tables = conn.GetSchema("Tables");
-                // Keeps only rows whose type is exactly 'TABLE'. UserTableIsExist also accepts
-                // 'BASE TABLE', so the two can disagree on some providers.
-                var allUserTables = tables.Select("TABLE_TYPE = 'TABLE'");
+                var allUserTables = tables.Select("TABLE_TYPE = 'TABLE' OR TABLE_TYPE = 'BASE TABLE'");
                 var tableNames = new List<string>();
                 foreach (var tableRow in allUserTables)
                 {

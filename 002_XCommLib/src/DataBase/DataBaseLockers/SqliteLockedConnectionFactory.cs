@@ -32,7 +32,7 @@ namespace X.CommLib.DataBase.DataBaseLockers
                 SqliteDbCreater.CreateDataBase(dbPath, dbPass);
             }
 
-            var builder = new SQLiteConnectionStringBuilder {DataSource = dbPath};
+            var builder = new SQLiteConnectionStringBuilder {DataSource = dbPath, DateTimeFormat = SQLiteDateFormats.Ticks};
             // A null or empty password leaves the Password key out, so the file is opened without
             // encryption.
             if (!string.IsNullOrEmpty(dbPass))
