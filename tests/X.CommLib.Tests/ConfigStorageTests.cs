@@ -67,8 +67,11 @@ namespace X.CommLib.Tests
             writer.SetAppValue("s", "changed");
             writer.DeleteValue("b");
             writer.RemoveKey("d");
-            Assert.True(new AppConfigReader(path).GetAppBool("b"));
+            var earlier = new AppConfigReader(path);
+            Assert.True(earlier.GetAppBool("b"));
             writer.Save();
+            earlier.Refresh();
+            Assert.Equal("changed", earlier.GetAppString("s"));
 
             var reader = new AppConfigReader(path);
             Assert.Equal(new[] { "i", "neg", "s", "bad", "new", "empty" }, reader.AllKeys);
@@ -161,6 +164,10 @@ namespace X.CommLib.Tests
             Assert.Equal("none", new Data().Name);
             Assert.Throws<ArgumentException>(() => new JsonDatas().Initialize(""));
             Assert.Throws<ArgumentException>(() => new JsonDatas().Save());
+
+            // Type names in the text may name plain values only.
+            Assert.Throws<Newtonsoft.Json.JsonSerializationException>(() => new JsonDatas().LoadFromJson(
+                "{\"v\": {\"$type\": \"System.Version, mscorlib\", \"Major\": 1, \"Minor\": 2}}"));
         }
 
         [Fact]

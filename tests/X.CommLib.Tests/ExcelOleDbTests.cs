@@ -161,7 +161,7 @@ namespace X.CommLib.Tests
         [Theory]
         [InlineData(typeof(int), "Long")]
         [InlineData(typeof(long), "Long")]
-        [InlineData(typeof(short), "Byte")]
+        [InlineData(typeof(short), "Short")]
         [InlineData(typeof(bool), "BIT")]
         [InlineData(typeof(float), "float")]
         [InlineData(typeof(double), "double")]

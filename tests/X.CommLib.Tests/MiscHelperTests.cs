@@ -65,6 +65,7 @@ namespace X.CommLib.Tests
             Assert.Equal(@"app.exe -dir:""C:\My Dir\\"" -plain:C:\x\ -say:""say \""hi\"""" -q:a\""b -empty:", parser.ArgString);
             Assert.Equal(parser.ArgString, parser.ToString());
             Assert.Equal(6, parser.Args.Length);
+            Assert.Equal(@"""C:\My App\app.exe"" -a:1", new CommandLineArgParser(new[] { @"C:\My App\app.exe", "-a:1" }).ArgString);
         }
 
         [Fact]
@@ -193,6 +194,15 @@ namespace X.CommLib.Tests
                 Assert.Equal("go   # 00:00:00 # 00:00:00", mine[3]);
                 Assert.Matches(@"^step # [\d:.]+ # [\d:.]+$", mine[4]);
                 Assert.StartsWith("end  # ", mine[5]);
+
+                // A new Start counts from zero; a Recode without restart lets the watch run on.
+                Func<string, TimeSpan> last = title => TimeSpan.Parse(lines.Written.Last(l => l.StartsWith(name + " # " + title + " # ")).Split('#')[2]);
+                watcher.Start("again");
+                watcher.Recode("first", false);
+                System.Threading.Thread.Sleep(200);
+                watcher.Recode("second");
+                Assert.True(last("first") < TimeSpan.FromMilliseconds(100));
+                Assert.True(last("second") >= TimeSpan.FromMilliseconds(200));
             }
             finally
             {
@@ -298,6 +308,13 @@ namespace X.CommLib.Tests
                 creater.Algorithm = SHA1.Create();
                 Assert.False(HashCodeCreater.IsSameHashCode(md5, creater.GetHashCode(bytes)));
             }
+
+            // The caller's own algorithm is cleared only with AutoCloseHashAlgorithm.
+            var own = SHA1.Create();
+            new HashCodeCreater { Algorithm = own }.Dispose();
+            Assert.Equal(SHA1.Create().ComputeHash(bytes), own.ComputeHash(bytes));
+            new HashCodeCreater { Algorithm = own, AutoCloseHashAlgorithm = true }.Dispose();
+            Assert.Throws<ObjectDisposedException>(() => own.ComputeHash(bytes));
         }
 
         [Fact]

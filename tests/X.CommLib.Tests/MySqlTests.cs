@@ -144,7 +144,8 @@ namespace X.CommLib.Tests
                     tool.CreateDataColumn("Body", typeof(string)),
                     tool.CreateDataColumn("Flag", typeof(bool), true),
                     tool.CreateDataColumn("When", typeof(DateTime), DateTime.MinValue),
-                    tool.CreateDataColumn("Order", typeof(int), 32)
+                    tool.CreateDataColumn("Order", typeof(int), 32),
+                    tool.CreateDataColumn("Span", typeof(TimeSpan))
                 };
                 Assert.True(tool.CreateTable(conn, table, columns, null));
                 Assert.False(tool.CreateTable(conn, table, columns, null));
@@ -156,9 +157,9 @@ namespace X.CommLib.Tests
                     Assert.Contains(part, ddl);
                 }
 
-                tool.InsertTableData(conn, table, Row("Body", "中文"));
-                Assert.Equal("x|中文|1|32|1", tool.ExecuteScalar<string>(
-                    "SELECT CONCAT_WS('|', Name, Body, Flag, `Order`, `When` > NOW() - INTERVAL 1 DAY) FROM `" + table + "`", conn));
+                tool.InsertTableData(conn, table, new Dictionary<string, object> { { "Body", "中文" }, { "Span", new TimeSpan(1, 2, 3, 4) } });
+                Assert.Equal("x|中文|1|32|1|26:03:04", tool.ExecuteScalar<string>(
+                    "SELECT CONCAT_WS('|', Name, Body, Flag, `Order`, `When` > NOW() - INTERVAL 1 DAY, Span) FROM `" + table + "`", conn));
                 Assert.Throws<MySqlException>(() => tool.InsertTableData(conn, table, Row("Body", "again")));
             });
         }
@@ -340,6 +341,7 @@ namespace X.CommLib.Tests
             if (error is FileNotFoundException)
             {
                 Assert.Equal(connName, ((FileNotFoundException)error).FileName);
+                Assert.Throws(expected, () => new MysqlDbTool().CreateConnectionFromConfig(connName, config));
             }
         }
     }

@@ -206,10 +206,14 @@ namespace X.CommLib.Tests
             {
                 connection.Open();
                 _tool.ChangeColumnName(connection, "People", new KeyValuePair<string, string>("Name", "FullName"));
+                // Only the column itself is renamed, not the same text inside another name.
+                _tool.CreateTable(connection, "T", new[] { new DataColumn("Name", typeof(string)), new DataColumn("NickName", typeof(string)) }, new[] { "Name" });
+                _tool.ChangeColumnName(connection, "T", new KeyValuePair<string, string>("Name", "Title"));
             }
             using (var connection = Connect())
             {
                 Assert.Equal(new[] { "Id", "FullName", "Age", "Born" }, _tool.GetTableColumnInfos(connection, "People").Select(c => c.Name));
+                Assert.Equal(new[] { "Title", "NickName" }, _tool.GetTableColumnInfos(connection, "T").Select(c => c.Name));
                 Assert.Equal("a", _tool.ExecuteScalar((DbConnection)connection, "SELECT FullName FROM People"));
             }
         }
@@ -258,6 +262,8 @@ namespace X.CommLib.Tests
                 Assert.Equal(7, _tool.ExecuteScalar<int>("SELECT Age FROM People", connection));
                 Assert.Equal(new[] { "People" }, _tool.GetUserTableNames(connection));
                 Assert.True(_tool.UserTableIsExist(connection, "People"));
+                // A column with no default gets no DEFAULT clause from the plain helper either.
+                Assert.True(new DbHelper().CreateTable(connection, "Plain", new[] { new DataColumn("A", typeof(int)) }));
             }
         }
 
@@ -336,6 +342,7 @@ namespace X.CommLib.Tests
                 Assert.Equal(1, _tool.ExecuteNonQuery(connection, "UPDATE People SET Age = NULL"));
                 Assert.Equal(-5, _tool.ExecuteScalar("SELECT Age FROM People", connection, null, -5));
                 Assert.Equal(1L, _tool.ExecuteScalar((DbConnection)connection, "SELECT COUNT(*) FROM People"));
+                Assert.Equal(1L, _tool.ExecuteScalar(connection, "SELECT COUNT(*) FROM People"));
                 Assert.Single(_tool.GetSchema(connection, "Tables").Select("TABLE_NAME = 'People'"));
 
                 connection.Open();
@@ -567,6 +574,17 @@ namespace X.CommLib.Tests
             writer.Wait();
 
             Assert.Equal(new[] { "write start", "write end", "read" }, order);
+
+            // A read nested in a write on the same thread releases only its own lock.
+            Task<int> reader = null;
+            factory.RunSql((c, t) =>
+            {
+                factory.RunSql((c2, t2) => 0, true, false);
+                reader = Task.Run(() => factory.RunSql((c3, t3) => 0));
+                Assert.False(reader.Wait(300));
+                return 0;
+            }, false, false);
+            Assert.True(reader.Wait(10000));
         }
 
         // ---- SqliteDataManager ----

@@ -70,6 +70,11 @@ namespace X.CommLib.Tests
             Assert.Equal(new[] { "发生错误，boom", "因发生1次错误，被中止工作，最后一次错误原因：boom", "因发生1次错误，被中止工作，最后一次错误原因：boom" },
                 watched.Messages.Skip(1));
             Assert.Equal("boom", watched.Logs[1].Error.Message);
+
+            // A new run starts its count of errors afresh.
+            watched.Threader.StartThreads(0);
+            watched.Threader.Join();
+            Assert.Equal("因发生1次错误，被中止工作，最后一次错误原因：boom", watched.Messages.Last());
         }
 
         [Fact]
@@ -175,6 +180,8 @@ namespace X.CommLib.Tests
             Assert.Equal(2, tasks.Length);
             Task.WaitAll(tasks);
             Assert.Equal(new[] { "r1", "r2" }, tasks.SelectMany(t => t.Result).OrderBy(r => r));
+            Assert.Empty(helper.RunTaskWorks<int, int>((x, token) => x, new int[0]));
+            Assert.Empty(helper.CreateTaskWorks<int, int>((x, token) => x, new int[0]));
         }
 
         [Fact]

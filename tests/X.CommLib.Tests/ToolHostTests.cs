@@ -75,7 +75,7 @@ namespace X.CommLib.Tests
             var extra = Write(Path.Combine(dir, "res", "Extra.dll"), "x");
             var builder = new AdvInstBuilder(aip);
 
-            builder.UpdateProductProperty(ProductPropertyType.ProductName, "示例 应用");
+            builder.UpdateProductProperty(ProductPropertyType.ProductName, "示例 {应用}");
             Assert.Equal(new Version(2, 3, 10), builder.Version);
             Assert.Equal(new Version(2, 4, 12), builder.IncreaseVersion());
             Assert.Equal(new Version(2, 4, 12), builder.Version);
@@ -88,7 +88,7 @@ namespace X.CommLib.Tests
             builder.Build();
             builder.Rebuild("CdBuild");
 
-            Assert.Equal("示例 应用", Attr(aip, "//ROW[@Property='ProductName']", "Value"));
+            Assert.Equal("示例 {应用}", Attr(aip, "//ROW[@Property='ProductName']", "Value"));
             Assert.Equal("OEM_Setup", builder.GetPackageFileName("DefaultBuild"));
             Assert.Equal("OEM_Setup", builder.GetPackageFileName("CdBuild"));
             Assert.Equal(Path.Combine(dir, "out"), Attr(aip, "//ROW[@BuildName='CdBuild']", "PackageFolder"));

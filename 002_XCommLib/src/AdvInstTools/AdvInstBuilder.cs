@@ -965,26 +965,28 @@ namespace X.CommLib.AdvInstTools
             parser = parser ?? CreateArguments();
 
             var arg = string.Format("{0} {1}", command, parser);
-            PostLoggingMessage(LoggingType.Debug, string.Format("运行参数：" + arg), null);
+            PostLoggingMessage(LoggingType.Debug, string.Format("运行参数：{0}", arg), null);
             var start = Consoles.ConsoleCommand.CreateConsoleAppStartInfo(_advCmdPath,
                                                                           arg,
                                                                           WorkingDirectory,
                                                                           null);
 
-            var process = Process.Start(start);
-            // Standard output is read to the end before waiting for exit, so a full output pipe
-            // cannot block the tool while this process waits on it. Only standard output is read,
-            // so anything the tool writes elsewhere is not in the result.
-            var cmd = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            var result = new BuildResult
-                         {
-                             FileName = _advCmdPath,
-                             Config = _configPath,
-                             Arguments = arg,
-                             Description = cmd
-                         };
-            return result;
+            using (var process = Process.Start(start))
+            {
+                // Standard output is read to the end before waiting for exit, so a full output pipe
+                // cannot block the tool while this process waits on it. Only standard output is
+                // read, so anything the tool writes elsewhere is not in the result.
+                var cmd = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                var result = new BuildResult
+                             {
+                                 FileName = _advCmdPath,
+                                 Config = _configPath,
+                                 Arguments = arg,
+                                 Description = cmd
+                             };
+                return result;
+            }
         }
     }
 }

@@ -718,14 +718,17 @@ namespace X.CommLib.ChmBuilders
 
             var startupInfo = ConsoleCommand.CreateConsoleAppStartInfo(hhcAppPath, projectFilePath);
 
-            var process = System.Diagnostics.Process.Start(startupInfo);
-            // All output is read before WaitForExit; waiting first could block once the child
-            // fills the redirected output pipe.
-            string outString = process.StandardOutput.ReadToEnd();
+            string outString;
+            using (var process = System.Diagnostics.Process.Start(startupInfo))
+            {
+                // All output is read before WaitForExit; waiting first could block once the child
+                // fills the redirected output pipe.
+                outString = process.StandardOutput.ReadToEnd();
 
-            // The exit code is not read. Compile errors appear only in the logged output, and a
-            // missing .chm shows up at File.Copy in Build.
-            process.WaitForExit();
+                // The exit code is not read. Compile errors appear only in the logged output, and
+                // a missing .chm shows up at File.Copy in Build.
+                process.WaitForExit();
+            }
 
             //写入日志
             string[] messages = outString.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);

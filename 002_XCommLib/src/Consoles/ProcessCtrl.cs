@@ -134,7 +134,8 @@ namespace X.CommLib.Consoles
             try
             {
                 Console.SetCursorPosition(titlePoint.X, titlePoint.Y);
-                Console.Write("{0:0.00}%", percentStep);
+                // Trailing blanks, as in the constructor, cover what a longer text left.
+                Console.Write("{0:0.00}%   ", percentStep);
                 // Draws the full-width background first and then the filled part over it, so a
                 // smaller value also clears the cells that were filled before.
                 DrawProgress(processPoint, 100, ' ', ConsoleColor.DarkCyan);

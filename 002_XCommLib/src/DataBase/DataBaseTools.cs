@@ -155,15 +155,15 @@ namespace X.CommLib.DataBase
             RunSqlFunc<T, TConnection, TTransaction> callFunc =
                 (conn, transaction) =>
                 {
-                    // This command is never disposed here, unlike the one in the overload below.
-                    var command = conn.CreateCommand();
-
-                    if (transaction != null)
+                    using (var command = conn.CreateCommand())
                     {
-                        command.Transaction = transaction;
-                    }
+                        if (transaction != null)
+                        {
+                            command.Transaction = transaction;
+                        }
 
-                    return func((TCommand)(object)command);
+                        return func((TCommand)(object)command);
+                    }
                 };
 
             var result = RunSql

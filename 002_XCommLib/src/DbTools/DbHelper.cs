@@ -1063,7 +1063,7 @@ namespace X.CommLib.DbTools {
         protected virtual string GenerateCreateColumnSql(string propertyName, string dataType, bool allowNull, bool unique = false, int? maxLen = null, object defValue = null)
         {
             string defValueString = null;
-            if (defValue != null)
+            if (defValue != null && !(defValue is DBNull))
             {
                 // The default is written with the value's ToString, unquoted. A string default is
                 // inserted as bare text, so it must already be valid SQL.
@@ -1147,8 +1147,12 @@ namespace X.CommLib.DbTools {
         public new TConnection CreateConnectionFromConfig(string connName, string configPath = null)
         {
             // This reads configPath, or the application's own configuration when null. An unknown
-            // name gives a null entry here, unlike the base method, which throws a clear exception.
+            // name throws the same exception as in the base method.
             var connectionString = AppConfigReader.LoadConfiguration(configPath).ConnectionStrings.ConnectionStrings[connName];
+            if (connectionString == null)
+            {
+                throw new FileNotFoundException("数据连接配置不存在", connName);
+            }
             return CreateConnection(connectionString.ConnectionString);
         }
 
@@ -1162,14 +1166,14 @@ namespace X.CommLib.DbTools {
         }
 
         /// <summary>
-        /// Despite its name, this runs ExecuteNonQuery and returns the number of affected rows.
+        /// 执行标量命令
         /// </summary>
-        public int ExecuteScalar(TConnection connection, string commandSql, TTransaction transaction = null)
+        public object ExecuteScalar(TConnection connection, string commandSql, TTransaction transaction = null)
         {
-            return RunSqlCommand(connection, new RunSqlCommandHandle<int>(command =>
+            return RunSqlCommand(connection, new RunSqlCommandHandle<object>(command =>
             {
                 command.CommandText = commandSql;
-                return command.ExecuteNonQuery();
+                return command.ExecuteScalar();
             }), transaction);
         }
 

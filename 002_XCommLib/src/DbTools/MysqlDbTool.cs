@@ -102,7 +102,7 @@ namespace X.CommLib.DbTools
                     { typeof(float),"float"},
                     { typeof(double),"double"},
                     { typeof(DateTime),"DATETIME"},
-                    { typeof(TimeSpan),"TIMESTAMP"},
+                    { typeof(TimeSpan),"TIME"},
                     { typeof(string),"text" },
                     { typeof(byte[]),"BLOB" }
                  };

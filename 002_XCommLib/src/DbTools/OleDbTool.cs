@@ -102,9 +102,9 @@ namespace X.CommLib.DbTools
             }
         }
         /// <summary>
-        /// DateTime values get an explicit DBDate type. Every other value goes through the base
-        /// parameter factory. The name argument is not set on this parameter, so it binds by
-        /// position.
+        /// DateTime values get an explicit Date type, which keeps the time of day. Every other
+        /// value goes through the base parameter factory. The name argument is not set on this
+        /// parameter, so it binds by position.
         /// </summary>
         protected override DbParameter CreateCommandParameter(DbCommand command, string name, object value)
         {
@@ -112,7 +112,7 @@ namespace X.CommLib.DbTools
             {
                 var pars = new OleDbParameter()
                 {
-                    OleDbType = OleDbType.DBDate,
+                    OleDbType = OleDbType.Date,
                     Value = value
 
                 };
@@ -241,7 +241,7 @@ namespace X.CommLib.DbTools
             var typeMaps = new Dictionary<Type, string>() {
                     { typeof(int),"Long"},
                     { typeof(Int64),"Long"},
-                    { typeof(short),"Byte"},
+                    { typeof(short),"Short"},
                     { typeof(byte),"Byte"},
                     { typeof(bool),"BIT"},
                     { typeof(float),"float"},

@@ -87,7 +87,7 @@ namespace X.CommLib.IO
 
         protected virtual void Dispose(bool disposing)
         {
-            if (disposing)
+            if (disposing && AutoCloseHashAlgorithm)
             {
                 HashAlgorithm algorithm = _algorithm;
                 if (algorithm != null)

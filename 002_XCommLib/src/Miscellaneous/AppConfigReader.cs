@@ -16,7 +16,7 @@ namespace X.CommLib.Miscellaneous
         /// <summary>
         /// 应用程序配置文件
         /// </summary>
-        protected readonly Configuration Configuration;
+        protected Configuration Configuration;
         /// <summary>
         /// appFile names the .config file and must meet the rules in LoadConfiguration.
         /// </summary>
@@ -211,6 +211,12 @@ namespace X.CommLib.Miscellaneous
         public void Refresh()
         {
             ConfigurationManager.RefreshSection("appSettings");
+            lock (SyncRoot)
+            {
+                // The reader's own file is read again, so later reads see what changed on disk.
+                var fileMap = new ExeConfigurationFileMap { ExeConfigFilename = Configuration.FilePath };
+                Configuration = ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
+            }
         }
 
         public void RemoveKey(string keyName)

@@ -137,10 +137,11 @@ namespace X.CommLib.Miscellaneous
             get
             {
                 var ls = new List<string>(_args.Count);
-                // The program path goes first and without the start and split flags.
+                // The program path goes first and without the start and split flags, quoted like
+                // a value when it holds a space.
                 if (!string.IsNullOrEmpty(AppPath))
                 {
-                    ls.Add(AppPath); // 标记为程序路径
+                    ls.Add(string.Format("{0}", FormatValue(AppPath))); // 标记为程序路径
                 }
                 foreach (var arg in _args)
                 {

@@ -6,6 +6,7 @@ using System.Runtime.Serialization.Formatters;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 using X.CommLib.Annotations;
 
 namespace X.CommLib.Miscellaneous
@@ -45,7 +46,46 @@ namespace X.CommLib.Miscellaneous
                 {
                     TypeNameHandling = TypeNameHandling.All,
                     TypeNameAssemblyFormat = FormatterAssemblyStyle.Full,
+                    SerializationBinder = new StoredValueBinder(),
                 };
+            }
+        }
+
+        /// <summary>
+        /// A type name read from the text may name only the stored dictionary and plain values:
+        /// primitives, strings, dates, enums, and arrays or System.Collections.Generic collections
+        /// of them. Any other type is refused, so the text cannot make other objects.
+        /// </summary>
+        private class StoredValueBinder : DefaultSerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = base.BindToType(assemblyName, typeName);
+                if (!IsStoredValueType(type))
+                {
+                    throw new JsonSerializationException(string.Format("不支持的数据类型：{0}", type));
+                }
+
+                return type;
+            }
+
+            private static bool IsStoredValueType(Type type)
+            {
+                if (type.IsArray)
+                {
+                    return IsStoredValueType(type.GetElementType());
+                }
+
+                if (type.IsGenericType)
+                {
+                    Type definition = type.GetGenericTypeDefinition();
+                    return (definition == typeof(Nullable<>) || definition.Namespace == "System.Collections.Generic")
+                           && type.GetGenericArguments().All(IsStoredValueType);
+                }
+
+                return type.IsPrimitive || type.IsEnum || type == typeof(object) || type == typeof(string)
+                       || type == typeof(decimal) || type == typeof(DateTime) || type == typeof(DateTimeOffset)
+                       || type == typeof(TimeSpan) || type == typeof(Guid);
             }
         }
 
@@ -298,7 +338,9 @@ namespace X.CommLib.Miscellaneous
         private static string GetSaveKeyFromType(Type type)
         {
             string fullName = type.ToString();
-            int index = fullName.LastIndexOf('.');
+            // The last dot before any type arguments ends the namespace, so Foo`1[Ns.Bar] stays whole.
+            int argsIndex = fullName.IndexOf('[');
+            int index = argsIndex == -1 ? fullName.LastIndexOf('.') : fullName.LastIndexOf('.', argsIndex);
             if (index == -1)
             {
                 return fullName;

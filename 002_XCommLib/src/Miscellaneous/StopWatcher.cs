@@ -35,9 +35,13 @@ namespace X.CommLib.Miscellaneous
             stopwatch.Stop();
             OutputInfos(title,string.Format("{0}",stopwatch.Elapsed));
             timeSpanList.Add(new KeyValuePair<string, TimeSpan>(title, stopwatch.Elapsed));
-            // Without a restart, the watch stays stopped, and a later Recode sees the total time
-            // since the last reset.
-            if (!restart) return;
+            // Without a restart, the watch runs on, and a later Recode sees the total time since
+            // the last reset.
+            if (!restart)
+            {
+                stopwatch.Start();
+                return;
+            }
             stopwatch.Reset();
             stopwatch.Start();
         }
@@ -52,13 +56,13 @@ namespace X.CommLib.Miscellaneous
             encoding = encoding ?? Encoding.Default;
             var timeSum = TimeSpan.Zero;
             // This throws on an empty list, e.g. when Start was never called. Width is measured in
-            // bytes so that double-byte titles line up.
+            // bytes so that double-byte titles line up, and each title is padded to it in bytes.
             var maxLength = timeSpanList.Select(timeSpan => encoding.GetByteCount(timeSpan.Key)).Max();
             foreach (var timeSpan in timeSpanList)
             {
                 // The third column is the running total of all segments so far.
                 timeSum += timeSpan.Value;
-                var rightKey = timeSpan.Key.PadRight(maxLength);
+                var rightKey = timeSpan.Key.PadRight(maxLength - encoding.GetByteCount(timeSpan.Key) + timeSpan.Key.Length);
                 OutputInfos(rightKey,timeSpan.Value.ToString(),timeSum.ToString());
             }
         }
@@ -73,7 +77,7 @@ namespace X.CommLib.Miscellaneous
             // Each Start begins a fresh record, with a zero-time entry for its title.
             timeSpanList.Clear();
             OutputInfos(title);
-            stopwatch.Start();
+            stopwatch.Restart();
             timeSpanList.Add(new KeyValuePair<string, TimeSpan>(title, TimeSpan.Zero)); 
         }
         /// <summary>
@@ -84,8 +88,9 @@ namespace X.CommLib.Miscellaneous
         public void Stop(string title = "停止",bool showDetail = false)
         {
             if (!enable) return;
-            // The watch is not restarted, so it stays stopped.
+            // The watch is not restarted, and it is stopped after the last reading.
             Recode(title, false);
+            stopwatch.Stop();
             if (showDetail)
             {
                 ShowDetail();

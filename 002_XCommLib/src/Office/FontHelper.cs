@@ -46,8 +46,10 @@ namespace X.CommLib.Office
         /// <returns></returns>
         public bool FontIsInstalled(string name)
         {
-            var fonts = new InstalledFontCollection();
-            return Array.Exists(fonts.Families, (family) => StringExtension.CompareOrdinalIgnoreCase(name, family.Name) == 0);
+            using (var fonts = new InstalledFontCollection())
+            {
+                return Array.Exists(fonts.Families, (family) => StringExtension.CompareOrdinalIgnoreCase(name, family.Name) == 0);
+            }
         }
 
         /// <summary>
@@ -123,6 +125,8 @@ namespace X.CommLib.Office
             {
                 //这里不支持多个文件夹的安装情况
                 InstallFont(tempFolder);
+                // The fonts are copied into the fonts folder, so the extracted files go.
+                Directory.Delete(tempFolder, true);
             }
         }
 
@@ -135,10 +139,12 @@ namespace X.CommLib.Office
             string installInfo = (string.IsNullOrEmpty(folder) ? "fontinst.inf" : Path.Combine(folder, "fontinst.inf"));
             if (File.Exists(installInfo))
             {
-                var proc = System.Diagnostics.Process.Start(installer);
-                if (proc != null)
+                using (var proc = System.Diagnostics.Process.Start(installer))
                 {
-                    proc.WaitForExit(5000);
+                    if (proc != null)
+                    {
+                        proc.WaitForExit(5000);
+                    }
                 }
                 return;
             }
@@ -146,10 +152,12 @@ namespace X.CommLib.Office
             foreach (var item in fonts)
             {
                 var dest = CopyFontToFontsDirectory(item);
-                var info2 = System.Diagnostics.Process.Start(installer, dest);
-                if (info2 != null)
+                using (var info2 = System.Diagnostics.Process.Start(installer, dest))
                 {
-                    info2.WaitForExit(5000);
+                    if (info2 != null)
+                    {
+                        info2.WaitForExit(5000);
+                    }
                 }
             }
         }

@@ -33,14 +33,17 @@ namespace X.CommLib.PublishTools
 
             argParser.AddArg("project", projectFilePath);
             var startInfo = ConsoleCommand.CreateConsoleAppStartInfo(appPath, argParser.ArgString, projectDir, null);
-            var process = System.Diagnostics.Process.Start(startInfo);
-            if (process == null)
+            string respose;
+            using (var process = System.Diagnostics.Process.Start(startInfo))
             {
-                throw new NotSupportedException("启动编译程序失败");
-            }
+                if (process == null)
+                {
+                    throw new NotSupportedException("启动编译程序失败");
+                }
 
-            var respose = process.StandardOutput.ReadToEnd().Trim();
-            process.WaitForExit();
+                respose = process.StandardOutput.ReadToEnd().Trim();
+                process.WaitForExit();
+            }
             bool isOk = System.Text.RegularExpressions.Regex.IsMatch(respose, @"- Successfully Protected!$");
             if (!isOk)
             {

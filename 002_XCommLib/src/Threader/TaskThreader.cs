@@ -256,8 +256,10 @@ namespace X.CommLib.Threader
                     throw new ArgumentException("不能指定小于等于0的工作线程数", "maxThreader");
                 }
                 // NeedStop is reset before starting threads because a previous StopThreads left it
-                // set. Without the reset, the new threads would exit at once.
+                // set. Without the reset, the new threads would exit at once. The errors of a
+                // previous run do not count against this one.
                 _workParameter.NeedStop = false;
+                _workParameter.ErrorCount = 0;
                 _workParameter.Parameter = parameter;
                 for (int index = 0; index < maxThreader; index++)
                 {
@@ -605,9 +607,11 @@ namespace X.CommLib.Threader
         /// </summary>
         public int ErrorCount
         {
-            get;
-            set;
+            get { return _errorCount; }
+            set { _errorCount = value; }
         }
+
+        private int _errorCount;
 
         /// <summary>
         /// 最近一次发生的异常
@@ -634,9 +638,9 @@ namespace X.CommLib.Threader
         internal void AttachException(Exception error)
         {
             this.LastError = error;
-            // This is not atomic. Threads that fail at the same moment share this object and can
-            // lose an increment.
-            this.ErrorCount += 1;
+            // Threads that fail at the same moment share this object, so the count is raised
+            // atomically.
+            Interlocked.Increment(ref _errorCount);
         }
     }
 }

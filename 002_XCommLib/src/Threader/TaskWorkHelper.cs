@@ -157,7 +157,9 @@ namespace X.CommLib.Threader
                 tokenSource.Cancel();
             }, cancellationToken);
             StartTaskMonitor(needStopFunc, taskList, cancellationToken, tokenSource);
-            WaitTaskFinished(taskList, tokenSource);
+            // WaitTaskFinished empties the list it is given, so it gets a copy: the monitor reads
+            // this list, and every task in it is disposed below.
+            WaitTaskFinished(taskList.ToList(), tokenSource);
             taskList.ForEach(task =>
             {
                 task.Dispose();
@@ -248,7 +250,7 @@ namespace X.CommLib.Threader
                 throw new ArgumentException(string.Format("指定了错误的工作线程数：{0}", taskNumber), "taskNumber");
             }
             // No more tasks are started than there are inputs. With an empty source, no tasks are
-            // created at all.
+            // created at all, and there is nothing to wait for.
             taskNumber = Math.Min(sources.Count(), taskNumber);
             int[] taskIndex = Enumerable.Range(0, taskNumber).ToArray();
             // All tasks share one queue, which is locked while an item is taken out. Each input is
@@ -269,12 +271,15 @@ namespace X.CommLib.Threader
                                                                 });
 
             var taskList = new List<Task<IEnumerable<TResult>>>(taskArray);
-            factory.ContinueWhenAll(taskList.ToArray(),
-                                            (stopTasks) =>
-                                            {
-                                                tokenSource.Cancel();
-                                            },
-                                            cancellationToken);
+            if (taskList.Count > 0)
+            {
+                factory.ContinueWhenAll(taskList.ToArray(),
+                                                (stopTasks) =>
+                                                {
+                                                    tokenSource.Cancel();
+                                                },
+                                                cancellationToken);
+            }
             var arrayList = taskList.ConvertAll(task => (Task)task);
             StartTaskMonitor(needStopFunc, arrayList, cancellationToken, tokenSource);
             return taskList;

@@ -60,21 +60,22 @@ namespace X.CommLib.VisualStudioTools
             var workDirectory = Path.GetDirectoryName(projectPath);
             // The process starts in the caller's current directory; workDirectory is not passed to
             // it.
-            var process = Process.Start(exePath, exeParam);
-
-            if (process == null)
+            using (var process = Process.Start(exePath, exeParam))
             {
-                throw new ApplicationException("启动编译器失败");
-            }
+                if (process == null)
+                {
+                    throw new ApplicationException("启动编译器失败");
+                }
 
-            // Blocks until MSBuild exits; there is no timeout, so a hung build hangs the caller.
-            process.WaitForExit();
-            var exitCode = process.ExitCode;
-            if (exitCode != 0)
-            {
-                var buildFaildException = new BuildFaildException("编译失败");
-                buildFaildException.BuildResult = string.Format("返回代码:{0}", exitCode);
-                throw buildFaildException;
+                // Blocks until MSBuild exits; there is no timeout, so a hung build hangs the caller.
+                process.WaitForExit();
+                var exitCode = process.ExitCode;
+                if (exitCode != 0)
+                {
+                    var buildFaildException = new BuildFaildException("编译失败");
+                    buildFaildException.BuildResult = string.Format("返回代码:{0}", exitCode);
+                    throw buildFaildException;
+                }
             }
         }
 

@@ -14,10 +14,9 @@ namespace X.CommLib.DataBase.DataBaseLockers
         public T GetConnection(bool open)
         {
             var connection = Connection;
-            if (open)
+            // A connection that is already open is left as it is.
+            if (open && connection.State != System.Data.ConnectionState.Open)
             {
-                // Open is called on every call with open set to true, so asking for an opened
-                // connection twice on a connection that is already open fails.
                 connection.Open();
             }
 

@@ -13,6 +13,8 @@ namespace X.CommLib.DataBase.DataBaseLockers
 
         private readonly ReaderWriterLockSlim _dbReaderWriterLock;
 
+        private readonly bool _isReadLocker;
+
         private readonly int _threadId;
 
         #endregion
@@ -22,6 +24,7 @@ namespace X.CommLib.DataBase.DataBaseLockers
         public DataBaseLocker(bool getReadLocker, ReaderWriterLockSlim readerWriterLock, int millisecondsTimeout = -1)
         {
             _dbReaderWriterLock = readerWriterLock;
+            _isReadLocker = getReadLocker;
             if (getReadLocker)
             {
                 // The result of TryEnter is not checked. After a timeout the object exists without
@@ -62,13 +65,13 @@ namespace X.CommLib.DataBase.DataBaseLockers
                 return;
             }
 
-            // The write lock is released first, because with recursion a thread may hold both
-            // locks at once.
-            if (_dbReaderWriterLock.IsWriteLockHeld)
+            // Only the kind of lock this object took is released, because with recursion a thread
+            // may hold both locks at once.
+            if (!_isReadLocker && _dbReaderWriterLock.IsWriteLockHeld)
             {
                 _dbReaderWriterLock.ExitWriteLock();
             }
-            if (_dbReaderWriterLock.IsReadLockHeld)
+            if (_isReadLocker && _dbReaderWriterLock.IsReadLockHeld)
             {
                 _dbReaderWriterLock.ExitReadLock();
             }
