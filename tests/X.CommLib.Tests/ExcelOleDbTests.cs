@@ -99,8 +99,9 @@ namespace X.CommLib.Tests
         public void ChartsTakeTheirColumnsAndPlace()
         {
             var one = ExcelHelper.CreateChart(sheet, XL.XlChartType.xlLine, 2, 1, true, 200, 10, 300, 150);
-            var two = ExcelHelper.CreateChart(sheet, XL.XlChartType.xlLine, 2, 3, 1, false, 0, 0, 300, 150);
+            var two = ExcelHelper.CreateChart(sheet, XL.XlChartType.xlLine, 2, 3, 1, false, 510, 20, 300, 150);
             Assert.Equal((200.0, 10.0), (one.Left, one.Top));
+            Assert.Equal((510.0, 20.0), (two.Left, two.Top));
             var series = (XL.Series)one.Chart.SeriesCollection(1);
             Assert.Equal("y", series.Name);
             Assert.Equal(2, ((XL.Range)series.Values).Row);

@@ -208,6 +208,7 @@ namespace X.CommLib.Tests
                 _tool.ChangeColumnName(connection, "People", new KeyValuePair<string, string>("Name", "FullName"));
                 // Only the column itself is renamed, not the same text inside another name.
                 _tool.CreateTable(connection, "T", new[] { new DataColumn("Name", typeof(string)), new DataColumn("NickName", typeof(string)) }, new[] { "Name" });
+                _tool.CreateIndex(connection, "IX_Name", "T", new[] { "Name" });
                 _tool.ChangeColumnName(connection, "T", new KeyValuePair<string, string>("Name", "Title"));
             }
             using (var connection = Connect())

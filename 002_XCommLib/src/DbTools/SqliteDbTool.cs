@@ -52,8 +52,8 @@ namespace X.CommLib.DbTools
             {
                 // Only the name as this tool quotes it, [Name] in a column and "Name" in the
                 // primary key, is replaced, so the same text inside other names, types or
-                // defaults stays.
-                var colNameSql=string.Format("UPDATE sqlite_master SET SQL=REPLACE(REPLACE(SQL, '{0}', '{1}'), '{2}', '{3}') WHERE name='{4}' COLLATE NOCASE ;", QuoteLiteral(FormatColumnName(col.Key)),QuoteLiteral(FormatColumnName(col.Value)),QuoteLiteral(FormatPrimaryKeyName(col.Key)),QuoteLiteral(FormatPrimaryKeyName(col.Value)),QuoteLiteral(tableName));
+                // defaults stays. The table's indexes name the column too, so they change with it.
+                var colNameSql=string.Format("UPDATE sqlite_master SET SQL=REPLACE(REPLACE(SQL, '{0}', '{1}'), '{2}', '{3}') WHERE tbl_name='{4}' COLLATE NOCASE ;", QuoteLiteral(FormatColumnName(col.Key)),QuoteLiteral(FormatColumnName(col.Value)),QuoteLiteral(FormatPrimaryKeyName(col.Key)),QuoteLiteral(FormatPrimaryKeyName(col.Value)),QuoteLiteral(tableName));
                 sbdSql.AppendLine(colNameSql);
             }
             sbdSql.AppendLine("PRAGMA writable_schema=0;");
