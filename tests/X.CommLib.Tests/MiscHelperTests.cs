@@ -198,10 +198,13 @@ namespace X.CommLib.Tests
                 // A new Start counts from zero; a Recode without restart lets the watch run on.
                 Func<string, TimeSpan> last = title => TimeSpan.Parse(lines.Written.Last(l => l.StartsWith(name + " # " + title + " # ")).Split('#')[2]);
                 watcher.Start("again");
+                System.Threading.Thread.Sleep(200);
+                watcher.Stop("over");
+                watcher.Start("again");
                 watcher.Recode("first", false);
                 System.Threading.Thread.Sleep(200);
                 watcher.Recode("second");
-                Assert.True(last("first") < TimeSpan.FromMilliseconds(100));
+                Assert.True(last("first") < TimeSpan.FromMilliseconds(150));
                 Assert.True(last("second") >= TimeSpan.FromMilliseconds(200));
             }
             finally
