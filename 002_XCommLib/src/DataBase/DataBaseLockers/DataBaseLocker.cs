@@ -1,5 +1,5 @@
 using System;
-using X.CommLib.Threader;
+using System.Threading;
 
 namespace X.CommLib.DataBase.DataBaseLockers
 {
@@ -21,7 +21,7 @@ namespace X.CommLib.DataBase.DataBaseLockers
 
         #region Constructors and Destructors
 
-        public DataBaseLocker(bool getReadLocker, ReaderWriterLockSlim readerWriterLock, int millisecondsTimeout = -1)
+        public DataBaseLocker(bool getReadLocker, ReaderWriterLockSlim readerWriterLock, int millisecondsTimeout = Timeout.Infinite)
         {
             _dbReaderWriterLock = readerWriterLock;
             _isReadLocker = getReadLocker;

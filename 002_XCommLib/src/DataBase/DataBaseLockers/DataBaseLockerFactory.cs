@@ -1,4 +1,4 @@
-using X.CommLib.Threader;
+using System.Threading;
 
 namespace X.CommLib.DataBase.DataBaseLockers
 {
