@@ -48,9 +48,9 @@ namespace X.CommLib.DbTools {
             // Only the last dot-separated segment of the invariant name is matched,
             // case-insensitively. For example, "System.Data.OleDb" gives "oledb". Any other
             // provider throws.
-            var provider = providerName.Split('.');
-            var ins = provider[provider.Length - 1];
-            switch (ins.ToLower())
+            var nameParts = providerName.Split('.');
+            var lastPart = nameParts[nameParts.Length - 1];
+            switch (lastPart.ToLower())
             {
                 case "mysqlclient":
                     {
@@ -364,8 +364,7 @@ namespace X.CommLib.DbTools {
         /// <returns></returns>
         public T ExecuteScalar<T>(string commandSql, DbConnection connection, DbTransaction transaction = null, T defaultValue = default(T))
         {
-            var obj = this.ExecuteScalar(connection, commandSql, transaction);
-            return obj.Convert(defaultValue);
+            return this.ExecuteScalar(connection, commandSql, transaction).Convert(defaultValue);
         }
 
         /// <summary>
@@ -448,13 +447,12 @@ namespace X.CommLib.DbTools {
         /// <returns></returns>
         public string GenerateCreateIndexSql(string indexName, string tableName, string[] columnNames, bool unique = true)
         {
-            var columnNames2 = Array.ConvertAll(columnNames, FormatColumnName);
-            var columnNamesTextWithBracket = string.Join(", ", columnNames2);
+            var formattedColumnNames = Array.ConvertAll(columnNames, FormatColumnName);
+            var columnNamesText = string.Join(", ", formattedColumnNames);
             // When not unique, an empty string fills slot 3, leaving "CREATE  INDEX" with a double
             // space, which SQL accepts.
-            var sql = string.Format("CREATE {3} INDEX {0} On {1} ( {2} ) ;", FormatColumnName(indexName), FormatColumnName(tableName), columnNamesTextWithBracket,
+            return string.Format("CREATE {3} INDEX {0} On {1} ( {2} ) ;", FormatColumnName(indexName), FormatColumnName(tableName), columnNamesText,
                 unique ? "UNIQUE" : String.Empty);
-            return sql;
         }
 
         public string GenerateCreatePrimaryKeySql(string[] primaryKeyNames)
@@ -496,13 +494,13 @@ namespace X.CommLib.DbTools {
 
         public DataColumn[] GetNotExistDataColumns(DbConnection connection, string table, DataColumn[] columns)
         {
-            var oleDbSchemaTable = GetColumnSchemaDataTable(connection);
+            var columnSchemaTable = GetColumnSchemaDataTable(connection);
 
             return Array.FindAll(columns, column =>
                 {
                     // Table and column names are placed inside quotes in a DataTable filter. A
                     // name that contains a single quote breaks the expression.
-                    var findRows = oleDbSchemaTable.Select(string.Format("TABLE_NAME = '{0}' and COLUMN_NAME = '{1}'", table, column.ColumnName));
+                    var findRows = columnSchemaTable.Select(string.Format("TABLE_NAME = '{0}' and COLUMN_NAME = '{1}'", table, column.ColumnName));
                     return findRows.Length == 0;
                 });
         }
@@ -601,8 +599,8 @@ namespace X.CommLib.DbTools {
             try
             {
                 var allColumns = new List<TableColumnInfo>();
-                var oleDbSchemaTable = dbConnection.GetSchema("Columns");
-                foreach (DataRow row in oleDbSchemaTable.Rows)
+                var columnSchemaTable = dbConnection.GetSchema("Columns");
+                foreach (DataRow row in columnSchemaTable.Rows)
                 {
                     var name = string.Format("{0}", row["TABLE_NAME"]);
                     // Names are compared with the Same extension and a true flag. Every column row
@@ -905,8 +903,8 @@ namespace X.CommLib.DbTools {
 
         public bool UserColumnIsExist(DbConnection connection, string tableName, string columnName)
         {
-            var oleDbSchemaTable = GetColumnSchemaDataTable(connection);
-            var findRows = oleDbSchemaTable.Select(string.Format("TABLE_NAME = '{0}' and COLUMN_NAME = '{1}'", tableName, columnName));
+            var columnSchemaTable = GetColumnSchemaDataTable(connection);
+            var findRows = columnSchemaTable.Select(string.Format("TABLE_NAME = '{0}' and COLUMN_NAME = '{1}'", tableName, columnName));
             return (findRows.Length > 0);
         }
 
@@ -926,8 +924,8 @@ namespace X.CommLib.DbTools {
 
             try
             {
-                var tables = dbConnection.GetSchema("Indexes");
-                var foundRows = tables.Select(string.Format("INDEX_NAME = '{0}'", indexName));
+                var indexes = dbConnection.GetSchema("Indexes");
+                var foundRows = indexes.Select(string.Format("INDEX_NAME = '{0}'", indexName));
                 return foundRows.Length > 0;
             }
             finally
@@ -1103,8 +1101,7 @@ namespace X.CommLib.DbTools {
             // Each entry pairs a bracketed column with a parameter named from the raw key plus
             // attachFlag. For example, key "Id" with flag "org" gives "[Id] = @Idorg", which is
             // the name SetCommandParameters must produce for the same key.
-            var sets = Array.ConvertAll(columnNames, (name) => string.Format("{0} = @{1}{2}", FormatColumnName(name), name, attachFlag));
-            return sets;
+            return Array.ConvertAll(columnNames, (name) => string.Format("{0} = @{1}{2}", FormatColumnName(name), name, attachFlag));
         }
 
         private DataTable GetColumnSchemaDataTable(DbConnection connection)

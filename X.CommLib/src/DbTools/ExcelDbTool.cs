@@ -15,8 +15,8 @@ namespace X.CommLib.DbTools
     {
         private static void Test()
         {
-            string myDocumentPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-            string dbPath = Path.Combine(myDocumentPath, "测试.xls");
+            string desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+            string dbPath = Path.Combine(desktopPath, "测试.xls");
             var dbTool = new ExcelDbTool();
             using (var connection = dbTool.CreateConnection(dbPath,null))
             {

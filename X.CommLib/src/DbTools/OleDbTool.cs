@@ -57,8 +57,8 @@ namespace X.CommLib.DbTools
         }
         protected static void Test()
         {
-            string myDocumentPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-            string dbPath = Path.Combine(myDocumentPath, "测试.mdb");
+            string desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+            string dbPath = Path.Combine(desktopPath, "测试.mdb");
             OleDbTool dbTool = new OleDbTool();
             using (var connection = dbTool.CreateConnection(dbPath, null, true))
             {
@@ -167,10 +167,10 @@ namespace X.CommLib.DbTools
                 }
                 // GetDirectoryName gives an empty or null result for a bare file name, so the
                 // directory is only created when the path names a folder.
-                var myDocPath = Path.GetDirectoryName(dbPath);
-                if (!string.IsNullOrEmpty(myDocPath) && !Directory.Exists(myDocPath))
+                var dbDirectory = Path.GetDirectoryName(dbPath);
+                if (!string.IsNullOrEmpty(dbDirectory) && !Directory.Exists(dbDirectory))
                 {
-                    Directory.CreateDirectory(myDocPath);
+                    Directory.CreateDirectory(dbDirectory);
                 }
 
                 ADOX.CatalogClass cat = new ADOX.CatalogClass();
@@ -317,15 +317,15 @@ namespace X.CommLib.DbTools
         {
             // Ordered by preference, newest ACE first. The first entry that can be instantiated
             // becomes the default provider.
-            string[] provider2effient = {
+            string[] providersByPreference = {
                                             "Microsoft.ACE.OLEDB.14.0",
                                             "Microsoft.ACE.OLEDB.13.0",
                                             "Microsoft.ACE.OLEDB.12.0",
                                             "Microsoft.Jet.OLEDB.4.0"
                                         };
-            List<string> lstSupporteiders = new List<string>();
+            List<string> supportedProviders = new List<string>();
 
-            foreach (var provider in provider2effient)
+            foreach (var provider in providersByPreference)
             {
                 //检测注册表字典
                 Type type = Type.GetTypeFromProgID(provider);
@@ -337,10 +337,10 @@ namespace X.CommLib.DbTools
                 // mismatch. Such failures are swallowed so the provider is simply left out.
                 try
                 {
-                    var obj = Activator.CreateInstance(type);
-                    lstSupporteiders.Add(provider);
-                    obj.DisposeObject();
-                    obj = null;
+                    var instance = Activator.CreateInstance(type);
+                    supportedProviders.Add(provider);
+                    instance.DisposeObject();
+                    instance = null;
 
                 }
                 catch (Exception)
@@ -353,7 +353,7 @@ namespace X.CommLib.DbTools
                 System.GC.Collect();
 
             }
-            return lstSupporteiders.ToArray();
+            return supportedProviders.ToArray();
 
         }
 
@@ -383,8 +383,7 @@ namespace X.CommLib.DbTools
             }
             try
             {
-                var reuslt = connection.GetOleDbSchemaTable(schema, new object[] { });
-                return reuslt;
+                return connection.GetOleDbSchemaTable(schema, new object[] { });
 
             }
             finally
@@ -406,10 +405,9 @@ namespace X.CommLib.DbTools
             var pDataType=columnInfoRow["DATA_TYPE"];
             AccessDataType dataType = TryGetAccessDataType(pDataType);
             
-            var retInfo= new AccessTableColumnInfo( pColumnName!=null? pColumnName.ToString():  string.Empty,pDataType!=null?  pDataType.ToString():string.Empty){
+            return new AccessTableColumnInfo( pColumnName!=null? pColumnName.ToString():  string.Empty,pDataType!=null?  pDataType.ToString():string.Empty){
                DataType=dataType
             };
-            return retInfo;
         }
 
         private AccessDataType TryGetAccessDataType(object columnType) {

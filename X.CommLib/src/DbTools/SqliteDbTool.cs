@@ -150,10 +150,10 @@ namespace X.CommLib.DbTools
                 }
 
             }
-            var myDocPath = Path.GetDirectoryName(dbPath);
-            if (!string.IsNullOrEmpty(myDocPath) && !Directory.Exists(myDocPath))
+            var dbDirectory = Path.GetDirectoryName(dbPath);
+            if (!string.IsNullOrEmpty(dbDirectory) && !Directory.Exists(dbDirectory))
             {
-                Directory.CreateDirectory(myDocPath);
+                Directory.CreateDirectory(dbDirectory);
             }
             // The file is created unencrypted, then reopened without a password to apply pass. An
             // empty pass leaves the file unencrypted.
@@ -281,14 +281,14 @@ namespace X.CommLib.DbTools
         {
             StopWatcher stopWatcher = new StopWatcher("数据库测试");
 
-            string myDocumentPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-            string dbPath = Path.Combine(myDocumentPath, "测试.db3");
-            SqliteDbTool sqilteDbTools = new SqliteDbTool();
+            string desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+            string dbPath = Path.Combine(desktopPath, "测试.db3");
+            SqliteDbTool dbTool = new SqliteDbTool();
             stopWatcher.Start("启动");
-            using (var connection = sqilteDbTools.CreateConnection(dbPath, "pass", true))
+            using (var connection = dbTool.CreateConnection(dbPath, "pass", true))
             {
                 stopWatcher.Recode("打开链接");
-                DbHelper.Testdbtools(sqilteDbTools, connection, "postList");
+                DbHelper.Testdbtools(dbTool, connection, "postList");
 
                 stopWatcher.Recode("数据测试");
             }

@@ -70,8 +70,8 @@ namespace X.CommLib.DbTools
                     {
                         // Table names go through FormatColumnName because delete cannot take the
                         // table name as a parameter.
-                        var commadntlist = tableNames.Select(tablename => $"delete from {tool.FormatColumnName(tablename)} ;");
-                        var ret = commadntlist.Select(sqlCommand => connection.Execute(sqlCommand,transaction)).ToArray();
+                        var deleteCommands = tableNames.Select(tablename => $"delete from {tool.FormatColumnName(tablename)} ;");
+                        var ret = deleteCommands.Select(sqlCommand => connection.Execute(sqlCommand,transaction)).ToArray();
                         transaction.Commit();
                         // Returns the largest per-table delete count, not the total; an empty
                         // tableNames array makes Max throw after the commit.
