@@ -162,15 +162,13 @@ namespace X.CommLib.DataBase
                             command.Transaction = transaction;
                         }
 
-                        return func((TCommand)(object)command);
+                        return func((TCommand)command);
                     }
                 };
 
-            var result = RunSql
+            return RunSql
                 <T, TConnection, TTransaction>
                 (connection, callFunc, readOnly, needTranscation);
-
-            return result;
         }
 
         /// <summary>

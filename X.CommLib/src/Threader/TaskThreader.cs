@@ -391,8 +391,7 @@ namespace X.CommLib.Threader
         string GetThreadName(int threadId)
         {
             var operationName = this.ThreadName;
-            var threadName = string.Format("{0}({1})", operationName ?? "工作线程", threadId);
-            return threadName;
+            return string.Format("{0}({1})", operationName ?? "工作线程", threadId);
         }
 
         /// <summary>
@@ -405,17 +404,17 @@ namespace X.CommLib.Threader
         void SendErrorMessage(string threadName, Exception err, TimeSpan errorWaitTime, TaskThreaderWorkParameter<T> parameter)
         {
             //正常情况下，错误处理的等待是不能为空的。当这个值为空时，说明这个值没有设置，那就需要默认等待时间。
-            int errorWaitSince = Convert.ToInt32(errorWaitTime.TotalSeconds);
+            int errorWaitSeconds = Convert.ToInt32(errorWaitTime.TotalSeconds);
             // An ErrorWaitTime that rounds to zero seconds or below falls back to 10 seconds.
             // Whole seconds are used, so 1.4s becomes 1s and 0.4s becomes the 10s default.
-            if (errorWaitSince <= 0)
+            if (errorWaitSeconds <= 0)
             {
-                errorWaitSince = 10;
+                errorWaitSeconds = 10;
             }
             var errMessage = string.Format("{0}因发生错误错误进行{1}秒暂停，错误原因：{2}",
-                                            threadName, errorWaitSince, err == null ? "未知" : err.Message);
+                                            threadName, errorWaitSeconds, err == null ? "未知" : err.Message);
             SendLoggingEvent(errMessage, null);
-            TaskThreader<T>.WaitTime(errorWaitSince * 1000, parameter);
+            TaskThreader<T>.WaitTime(errorWaitSeconds * 1000, parameter);
         }
 
         void SendErrorMessage(string threadname, Exception err)

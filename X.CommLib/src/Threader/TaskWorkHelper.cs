@@ -66,9 +66,7 @@ namespace X.CommLib.Threader
             // continuation or the needStopFunc monitor can cancel it.
             var tokenSource = new CancellationTokenSource();
 
-            var taskList = this.CreateTaskWorksCore(func, sources, tokenSource, taskNumber, maxError, needStopFunc);
-
-            return taskList;
+            return this.CreateTaskWorksCore(func, sources, tokenSource, taskNumber, maxError, needStopFunc);
         }
 
         /// <summary>
@@ -280,8 +278,8 @@ namespace X.CommLib.Threader
                                                 },
                                                 cancellationToken);
             }
-            var arrayList = taskList.ConvertAll(task => (Task)task);
-            StartTaskMonitor(needStopFunc, arrayList, cancellationToken, tokenSource);
+            var tasks = taskList.ConvertAll(task => (Task)task);
+            StartTaskMonitor(needStopFunc, tasks, cancellationToken, tokenSource);
             return taskList;
         }
 
@@ -343,7 +341,7 @@ namespace X.CommLib.Threader
             }
             // The percent is rounded to a whole number for ProgressPercentage. The full double is
             // passed as UserState.
-            var eventArgs = new ProgressChangedEventArgs((int)Convert.ToInt32(percent), percent);
+            var eventArgs = new ProgressChangedEventArgs(Convert.ToInt32(percent), percent);
 
             newEvent(this, eventArgs);
         }
@@ -411,10 +409,10 @@ namespace X.CommLib.Threader
             {
                 TInput input;
                 int remainCount;
-                var haveValue = false;
+                var lockTaken = false;
                 try
                 {
-                    Monitor.Enter(inputSource, ref haveValue);
+                    Monitor.Enter(inputSource, ref lockTaken);
                     if (inputSource.Count == 0)
                     {
                         break;
@@ -428,7 +426,7 @@ namespace X.CommLib.Threader
                 finally
                 {
                     //离开临界区
-                    if (haveValue)
+                    if (lockTaken)
                     {
                         Monitor.Exit(inputSource);
                     }

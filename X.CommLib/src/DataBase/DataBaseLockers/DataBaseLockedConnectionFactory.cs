@@ -23,9 +23,8 @@ namespace X.CommLib.DataBase.DataBaseLockers
         public BradeNiaDataLockedBaseConnection<T> CreateConnection(bool createReadLock)
         {
             T connection = CreateConnection();
-            var bradeNiaConnection =
+            return
                 new BradeNiaDataLockedBaseConnection<T>(connection, _dataBaseLockerFactory, createReadLock);
-            return bradeNiaConnection;
         }
 
         /// <summary>

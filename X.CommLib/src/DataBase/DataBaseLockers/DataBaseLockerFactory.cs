@@ -19,14 +19,12 @@ namespace X.CommLib.DataBase.DataBaseLockers
 
         public DataBaseLocker CreateDBReaderLock()
         {
-            var dbReaderLocker = new DataBaseLocker(true, _dbReaderWriterLock);
-            return dbReaderLocker;
+            return new DataBaseLocker(true, _dbReaderWriterLock);
         }
 
         public DataBaseLocker CreateDBWriterLock()
         {
-            var dataBaseWriterLocker = new DataBaseLocker(false, _dbReaderWriterLock);
-            return dataBaseWriterLocker;
+            return new DataBaseLocker(false, _dbReaderWriterLock);
         }
 
         #endregion

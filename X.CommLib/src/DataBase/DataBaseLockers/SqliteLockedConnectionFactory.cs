@@ -49,8 +49,7 @@ namespace X.CommLib.DataBase.DataBaseLockers
 
         protected override SQLiteConnection CreateConnection()
         {
-            var connection = new SQLiteConnection(_connectionString);
-            return connection;
+            return new SQLiteConnection(_connectionString);
         }
 
         /// <summary>
