@@ -57,8 +57,7 @@ namespace X.CommLib.IO
                 throw new FileNotFoundException("文件不存在", filePath);
             }
 
-            var info=new FileInfo(filePath);
-            return info.Length;
+            return new FileInfo(filePath).Length;
         }
 
         public string CountFormatSize()
@@ -80,8 +79,8 @@ namespace X.CommLib.IO
     {
         private static void Test()
         {
-            var dirPath = new DirectorySize(@"C:\Users\demo\Desktop\阿里小蜜蜂-导入测试数据");
-            dirPath.CountFormatSize();
+            var dirSize = new DirectorySize(@"C:\Users\demo\Desktop\阿里小蜜蜂-导入测试数据");
+            dirSize.CountFormatSize();
         }
 
         public DirectorySize(string filePath)

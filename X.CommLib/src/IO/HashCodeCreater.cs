@@ -64,16 +64,12 @@ namespace X.CommLib.IO
 
         public byte[] GetHashCode(Stream stream)
         {
-            HashAlgorithm algorithm = Algorithm;
-            byte[] hashCode = algorithm.ComputeHash(stream);
-            return hashCode;
+            return Algorithm.ComputeHash(stream);
         }
 
         public byte[] GetHashCode(byte[] source)
         {
-            HashAlgorithm algorithm = Algorithm;
-            byte[] hashCode = algorithm.ComputeHash(source);
-            return hashCode;
+            return Algorithm.ComputeHash(source);
         }
 
         #endregion

@@ -19,7 +19,7 @@ namespace X.CommLib.Logs
         /// The pattern is not anchored, so a line matches wherever the pattern appears in it.
         /// CreateLog uses the same pattern, so any line IsLogLine accepts also parses.
         /// </summary>
-        private static readonly Regex LogRegexObj =
+        private static readonly Regex LogRegex =
             new Regex(
                 @"(?<time>\d{4}-\d{2}-\d{2} \d{2}:\d{2}:\d{2},\d{3}) \[(?<thread>\d+)\] (?<class>\w+) (?<type>\w+) (?<msg>.*)");
 
@@ -176,7 +176,7 @@ namespace X.CommLib.Logs
 
         private static Log CreateLog(string line)
         {
-            Match m = LogRegexObj.Match(line);
+            Match m = LogRegex.Match(line);
             if (!m.Success)
                 throw new FormatException(string.Format("非日志内容：{0}", line));
 
@@ -187,7 +187,7 @@ namespace X.CommLib.Logs
             var writer = m.Groups["class"].Value;
             var type = Log.ParseLogType(m.Groups["type"].Value);
             var msg = m.Groups["msg"].Value;
-            var log = new Log
+            return new Log
                           {
                               Date = date,
                               Thread = thread,
@@ -195,7 +195,6 @@ namespace X.CommLib.Logs
                               Type = type,
                               Message = msg
                           };
-            return log;
         }
 
         /// <summary>
@@ -226,7 +225,7 @@ namespace X.CommLib.Logs
             if (string.IsNullOrEmpty(line))
                 return false;
 
-            return LogRegexObj.IsMatch(line);
+            return LogRegex.IsMatch(line);
         }
 
         /// <summary>

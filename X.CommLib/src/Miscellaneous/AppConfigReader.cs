@@ -92,8 +92,7 @@ namespace X.CommLib.Miscellaneous
             if (!File.Exists(configPath))
                 throw new FileNotFoundException("必须要有与配置文件同名的文件", configPath);
 
-            Configuration config = ConfigurationManager.OpenExeConfiguration(configPath);
-            return config;
+            return ConfigurationManager.OpenExeConfiguration(configPath);
         }
 
         /// <summary>
@@ -201,8 +200,7 @@ namespace X.CommLib.Miscellaneous
         public string GetConnectionString(string key)
         {
             ConnectionStringSettings settings = Configuration.ConnectionStrings.ConnectionStrings[key];
-            string connectionString = settings.ConnectionString;
-            return connectionString;
+            return settings.ConnectionString;
         }
 
         /// <summary>
@@ -245,9 +243,9 @@ namespace X.CommLib.Miscellaneous
 
             StackFrame sf = st.GetFrame(index);
 
-            MethodBase currentMethodName = sf.GetMethod();
+            MethodBase method = sf.GetMethod();
 
-            string methodName = currentMethodName.Name;
+            string methodName = method.Name;
             switch (calltype)
             {
                 case "get":
@@ -292,9 +290,7 @@ namespace X.CommLib.Miscellaneous
 
         private static Configuration LoadCurrentConfiguration()
         {
-            Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-
-            return config;
+            return ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
         }
 
         #endregion

@@ -78,17 +78,17 @@ namespace X.CommLib.Miscellaneous
                 // LoadConfiguration requires this file to exist next to the .config path.
                 File.WriteAllText(filePath, "为了测试而创建");
 
-                var pp = new AppConfigWriter(configPath);
-                pp.SetAppValue("testString", "我是测试字符串");
-                pp.SetAppValue("test", 1);
-                pp.SetAppValue("test", 2);
-                pp.SetAppValue("test", 3);
-                pp.SetAppValue("test", 4);
-                pp.SetAppValue("test2", 21);
-                pp.SetAppValue("test2", 22);
-                pp.SetAppValue("test2", 23);
-                pp.DeleteValue("test2");
-                pp.Save();
+                var writer = new AppConfigWriter(configPath);
+                writer.SetAppValue("testString", "我是测试字符串");
+                writer.SetAppValue("test", 1);
+                writer.SetAppValue("test", 2);
+                writer.SetAppValue("test", 3);
+                writer.SetAppValue("test", 4);
+                writer.SetAppValue("test2", 21);
+                writer.SetAppValue("test2", 22);
+                writer.SetAppValue("test2", 23);
+                writer.DeleteValue("test2");
+                writer.Save();
             }
             finally
             {

@@ -219,7 +219,7 @@ namespace X.CommLib.Miscellaneous
             value = value.Replace("\"", "\\\"");
 
             // 匹配所有以反斜杠结尾
-            string endQuote = Regex.Replace(value, @"(\\)+$", match =>
+            string escapedValue = Regex.Replace(value, @"(\\)+$", match =>
             {
                 // 反斜杠加倍
                 return new string('\\', match.Value.Length * 2);
@@ -228,7 +228,7 @@ namespace X.CommLib.Miscellaneous
             // Only values containing a space are wrapped in quotes. Only then are the trailing
             // backslashes doubled, so they do not escape the closing quote, e.g. C:\My Dir\
             // becomes "C:\My Dir\\".
-            return endQuote.IndexOf(" ", StringComparison.Ordinal) == -1 ? value : string.Format("\"{0}\"", endQuote);
+            return escapedValue.IndexOf(" ", StringComparison.Ordinal) == -1 ? value : string.Format("\"{0}\"", escapedValue);
         }
 
         public override string ToString()

@@ -187,8 +187,8 @@ namespace X.CommLib.Miscellaneous
         {
             // Combined flags such as 3 are not defined members, so they yield defaultValue. A
             // value of an unrelated type throws.
-            var isParsed = Enum.IsDefined(typeof(T),value);
-            return isParsed? Parse(value) : defaultValue;
+            var isDefined = Enum.IsDefined(typeof(T),value);
+            return isDefined? Parse(value) : defaultValue;
         }
 
         /// <summary>

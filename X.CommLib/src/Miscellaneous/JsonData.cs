@@ -195,8 +195,8 @@ namespace X.CommLib.Miscellaneous
             }
 
 
-            var obj = JsonConvert.DeserializeObject<Dictionary<string, object>>(json, SerializerSettings);
-            AddValues(obj);
+            var values = JsonConvert.DeserializeObject<Dictionary<string, object>>(json, SerializerSettings);
+            AddValues(values);
         }
 
         public void Save([NotNull] string path)

@@ -40,8 +40,8 @@ namespace X.CommLib.Miscellaneous
 
         public bool ReadData(TimeSpan outTime, out T data)
         {
-            var curTime = DateTime.Now.AddTicks(-1 * outTime.Ticks);
-            return ReadData(curTime, out data);
+            var expiryTime = DateTime.Now.AddTicks(-1 * outTime.Ticks);
+            return ReadData(expiryTime, out data);
         }
 
         public void Clean()

@@ -204,9 +204,9 @@ namespace X.CommLib.Miscellaneous
                 return EmptyIsAllWorkTime;
             }
             // A match in any one range is enough.
-            foreach (var timeArg in _timeRanges)
+            foreach (var timeRange in _timeRanges)
             {
-                if (timeArg.IsInTime(timeOfDay))
+                if (timeRange.IsInTime(timeOfDay))
                 {
                     return true;
                 }
