@@ -32,8 +32,7 @@ namespace X.CommLib.AccountStorages
 
         public override string ToString()
         {
-            var c = new ObjectDetailOutput(this);
-            return c.ToString();
+            return new ObjectDetailOutput(this).ToString();
         }
         public void Save(string filePath)
         {
@@ -59,8 +58,8 @@ namespace X.CommLib.AccountStorages
             }
             else
             {
-                var obj = ObjectDetailOutput.LoadFromXmlFile(configPath, GetType());
-                var c = new ObjectDetailOutput(obj);
+                var loaded = ObjectDetailOutput.LoadFromXmlFile(configPath, GetType());
+                var c = new ObjectDetailOutput(loaded);
                 // Values are read into a fresh object of the runtime type, then copied onto this
                 // instance, so subclass properties load too.
                 c.CopyValueTo(this);
@@ -80,8 +79,7 @@ namespace X.CommLib.AccountStorages
         string GetDefaultConfigPath()
         {
             string folder = GetDefaultConfigFolder();
-            string file = Path.Combine(folder, GetDefaultConfigName());
-            return file;
+            return Path.Combine(folder, GetDefaultConfigName());
         }
 
         

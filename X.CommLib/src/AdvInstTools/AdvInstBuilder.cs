@@ -76,26 +76,26 @@ namespace X.CommLib.AdvInstTools
         /// </summary>
         private string FindAdvInstCommandPath()
         {
-            var msiRegPath = "SOFTWARE\\Caphyon\\Advanced Installer\\";
+            var advInstRegPath = "SOFTWARE\\Caphyon\\Advanced Installer\\";
             if (GetSystemInfo.Is64BitSystem() && !GetSystemInfo.IsWow64Process())
             {
-                msiRegPath = "SOFTWARE\\Wow6432Node\\Caphyon\\Advanced Installer\\";
+                advInstRegPath = "SOFTWARE\\Wow6432Node\\Caphyon\\Advanced Installer\\";
             }
-            var msiExec = Registry.LocalMachine.OpenSubKey(msiRegPath);
-            if (msiExec == null)
+            var advInstKey = Registry.LocalMachine.OpenSubKey(advInstRegPath);
+            if (advInstKey == null)
             {
                 throw new ApplicationException("无法找到adv installer 安装路径");
             }
             try
             {
-                var path = msiExec.GetValue("Advanced Installer Path");
-                var pathR = path as string;
-                if (string.IsNullOrEmpty(pathR))
+                var path = advInstKey.GetValue("Advanced Installer Path");
+                var installDir = path as string;
+                if (string.IsNullOrEmpty(installDir))
                 {
                     throw new NotSupportedException("无法找到adv installer 安装路径");
                 }
                 const string commandName = "AdvancedInstaller.com";
-                var exePath = Path.Combine(pathR, string.Format("bin\\x86\\{0}", commandName));
+                var exePath = Path.Combine(installDir, string.Format("bin\\x86\\{0}", commandName));
                 if (!File.Exists(exePath))
                 {
                     throw new FileNotFoundException("构建程序不存在", exePath);
@@ -104,7 +104,7 @@ namespace X.CommLib.AdvInstTools
             }
             finally
             {
-                msiExec.Close();
+                advInstKey.Close();
             }
         }
 
@@ -144,10 +144,10 @@ namespace X.CommLib.AdvInstTools
             // Builds the "SHORT|Long" form of a name, which is how the shortcut rows are matched
             // in the project file. When the 8.3 form equals the name, ignoring case, the plain
             // name is used.
-            var shorcutName = GetShortName(shortcutName);
-            if (string.Compare(shorcutName, shortcutName, StringComparison.OrdinalIgnoreCase) != 0)
+            var shortName = GetShortName(shortcutName);
+            if (string.Compare(shortName, shortcutName, StringComparison.OrdinalIgnoreCase) != 0)
             {
-                return string.Format("{0}|{1}", shorcutName, shortcutName);
+                return string.Format("{0}|{1}", shortName, shortcutName);
             }
             return shortcutName;
         }
@@ -312,8 +312,7 @@ namespace X.CommLib.AdvInstTools
         private XmlNode SelectSingleXmlNode(string xPath)
         {
             var doc = CreateXmlDocument();
-            var xmlNode = doc.SelectSingleNode(xPath);
-            return xmlNode;
+            return doc.SelectSingleNode(xPath);
         }
 
         private XmlNode[] SelectXmlNodes(string xPath)
@@ -475,16 +474,16 @@ namespace X.CommLib.AdvInstTools
             {
                 throw new ArgumentException("没有设置有效的构建名称", "buildName");
             }
-            var arg1 = CreateArguments();
-            arg1.AddArg("buildname", buildName);
-            arg1.AddArg("path", folder);
+            var args = CreateArguments();
+            args.AddArg("buildname", buildName);
+            args.AddArg("path", folder);
             var cmd = BuildCommand("edit");
             // The tool is run as "/edit project /SetAppdir ...". The edit command has to come
             // first so that it names the project the subcommand applies to.
             var cmds = new[]
                        {
                            cmd,
-                           BuildCommand("SetAppdir", arg1)
+                           BuildCommand("SetAppdir", args)
                        };
             var result = RumAdvInstallCommand(cmds);
             VerifyRunningResult("修改程序安装目录", result);
@@ -509,14 +508,14 @@ namespace X.CommLib.AdvInstTools
             {
                 throw new ArgumentException("没有设置有效的构建名称", "buildName");
             }
-            var arg1 = CreateArguments();
-            arg1.AddArg("buildname", buildName);
-            arg1.AddArg("path", folder);
+            var args = CreateArguments();
+            args.AddArg("buildname", buildName);
+            args.AddArg("path", folder);
             var cmd = BuildCommand("edit");
             var cmds = new[]
                        {
                            cmd,
-                           BuildCommand("SetShortcutdir", arg1)
+                           BuildCommand("SetShortcutdir", args)
                        };
             var result = RumAdvInstallCommand(cmds);
             VerifyRunningResult("修改程序快捷方式目录", result);
@@ -548,7 +547,7 @@ namespace X.CommLib.AdvInstTools
             var cmds = new[]
                        {
                            edit,
-                           BuildCommand("SetPackageName", (object)packageName)
+                           BuildCommand("SetPackageName", packageName)
                        };
 
             var result = RumAdvInstallCommand(cmds, args);
@@ -673,13 +672,12 @@ namespace X.CommLib.AdvInstTools
         {
             get
             {
-                var topCid = FindNodeValueByProperty("MsiPropsComponent", "ProductVersion");
-                if (!string.IsNullOrEmpty(topCid))
+                var productVersion = FindNodeValueByProperty("MsiPropsComponent", "ProductVersion");
+                if (!string.IsNullOrEmpty(productVersion))
                 {
                     // Throws if ProductVersion is not a valid version string. A missing or empty
                     // value yields 0.0.
-                    var attrValue = new Version(topCid);
-                    return attrValue;
+                    return new Version(productVersion);
                 }
                 return new Version();
             }
@@ -689,7 +687,7 @@ namespace X.CommLib.AdvInstTools
                 var cmds = new[]
                            {
                                cmd,
-                               BuildCommand("SetVersion", (object)value)
+                               BuildCommand("SetVersion", value)
                            };
                 var result = RumAdvInstallCommand(cmds);
                 VerifyRunningResult("设置版本", result);
@@ -728,8 +726,7 @@ namespace X.CommLib.AdvInstTools
             {
                 return null;
             }
-            var value = foundNode.GetAttribute("Value", string.Empty);
-            return value;
+            return foundNode.GetAttribute("Value", string.Empty);
         }
 
         private System.Xml.XPath.XPathNavigator FindNodeByProperty(string cid, string property)
@@ -757,15 +754,13 @@ namespace X.CommLib.AdvInstTools
         private System.Xml.XPath.XPathNavigator SelectSingleNode(string xPath)
         {
             System.Xml.XPath.XPathNavigator nvi = CreateNavigator();
-            var node = nvi.SelectSingleNode(xPath);
-            return node;
+            return nvi.SelectSingleNode(xPath);
         }
 
         private System.Xml.XPath.XPathNavigator CreateNavigator()
         {
             var xmlDoc = new System.Xml.XPath.XPathDocument(_configPath);
-            System.Xml.XPath.XPathNavigator nvi = xmlDoc.CreateNavigator();
-            return nvi;
+            return xmlDoc.CreateNavigator();
         }
 
         private System.Xml.XPath.XPathNavigator[] SelectNodes(string xPath)
@@ -809,8 +804,7 @@ namespace X.CommLib.AdvInstTools
             {
                 throw new FileNotFoundException("无法找到对应节点", buildName);
             }
-            var value = node.GetAttribute("PackageFileName", string.Empty);
-            return value;
+            return node.GetAttribute("PackageFileName", string.Empty);
         }
 
         private  string GetBuildNameByBuildKey(string buildKey)
@@ -976,16 +970,15 @@ namespace X.CommLib.AdvInstTools
                 // Standard output is read to the end before waiting for exit, so a full output pipe
                 // cannot block the tool while this process waits on it. Only standard output is
                 // read, so anything the tool writes elsewhere is not in the result.
-                var cmd = process.StandardOutput.ReadToEnd();
+                var output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
-                var result = new BuildResult
+                return new BuildResult
                              {
                                  FileName = _advCmdPath,
                                  Config = _configPath,
                                  Arguments = arg,
-                                 Description = cmd
+                                 Description = output
                              };
-                return result;
             }
         }
     }

@@ -338,12 +338,12 @@ namespace X.CommLib.ChmBuilders
         /// </summary>
         private void AppendContentChildren(HtmlDocument document, HtmlNode rootNode, params ContentNode[] contentNodes)
         {
-            HtmlNode olNode = document.CreateElement("UL");
-            rootNode.AppendChild(olNode);
+            HtmlNode ulNode = document.CreateElement("UL");
+            rootNode.AppendChild(ulNode);
 
             foreach (var contentNode in contentNodes)
             {
-                HtmlNode liNode = AppendChild(document, olNode, contentNode);
+                HtmlNode liNode = AppendChild(document, ulNode, contentNode);
 
                 // Children are nested inside their parent's LI, one level deeper for each level of
                 // Nods.

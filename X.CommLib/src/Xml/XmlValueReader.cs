@@ -170,8 +170,7 @@ namespace X.CommLib.Xml
         public static XPathNavigator ReadNode(System.Xml.XPath.XPathNavigator navigator, string xPath)
         {
             // Returns the first match in document order, or null when there is none.
-            XPathNavigator node = navigator.SelectSingleNode(xPath);
-            return node;
+            return navigator.SelectSingleNode(xPath);
         }
         /// <summary>
         /// 读取指定路径的节点
