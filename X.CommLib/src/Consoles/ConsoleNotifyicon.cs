@@ -102,9 +102,7 @@ namespace X.CommLib.Consoles
             ToolStripMenuItem exitButton = CreateButton("退出", Properties.Resources.exit16);
             exitButton.Click += ExitButtonOnClick;
 
-            ContextMenuStrip contextMenu = new ContextMenuStrip { Items = { showConsoleButton, exitButton } };
-
-            return contextMenu;
+            return new ContextMenuStrip { Items = { showConsoleButton, exitButton } };
         }
 
         private void ExitButtonOnClick(object sender, EventArgs eventArgs)

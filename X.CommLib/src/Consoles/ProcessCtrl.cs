@@ -109,8 +109,7 @@ namespace X.CommLib.Consoles
             // Example: a length of 50 at 37.5% gives 18.75 characters, which Convert.ToInt32
             // rounds to 19.
             double factVal = maxLen*precent/100;
-            string str = new string(c, Convert.ToInt32(factVal));
-            return str;
+            return new string(c, Convert.ToInt32(factVal));
         }
 
         private static void DrawProgress(Point processPoint, double precent, char c, ConsoleColor? color)

@@ -152,11 +152,11 @@ namespace X.CommLib.Office
             foreach (var item in fonts)
             {
                 var dest = CopyFontToFontsDirectory(item);
-                using (var info2 = System.Diagnostics.Process.Start(installer, dest))
+                using (var process = System.Diagnostics.Process.Start(installer, dest))
                 {
-                    if (info2 != null)
+                    if (process != null)
                     {
-                        info2.WaitForExit(5000);
+                        process.WaitForExit(5000);
                     }
                 }
             }

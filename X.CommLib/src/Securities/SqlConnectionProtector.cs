@@ -42,15 +42,15 @@ namespace X.CommLib.Securities
             }
 
 
-            string plainName;
+            string providerName;
 
             switch (type)
             {
                 case ProviderType.Dpapi:
-                    plainName = "DataProtectionConfigurationProvider";
+                    providerName = "DataProtectionConfigurationProvider";
                     break;
                 case ProviderType.Rsa:
-                    plainName = "RSAProtectedConfigurationProvider";
+                    providerName = "RSAProtectedConfigurationProvider";
                     break;
                 default:
                     throw new NotSupportedException("未提供支持的加密类型：" + type);
@@ -62,7 +62,7 @@ namespace X.CommLib.Securities
                 return;
             }
 
-            secInfo.ProtectSection(plainName);
+            secInfo.ProtectSection(providerName);
             secInfo.ForceSave = true;
             cfg.Save();
         }

@@ -85,7 +85,7 @@ namespace X.CommLib.Office.Excel
         {
             var missing = System.Reflection.Missing.Value;
 
-            Excel.Workbook workbook = application
+            return application
                 .Workbooks.Open(filePath
                 , missing
                 , missing
@@ -101,8 +101,6 @@ namespace X.CommLib.Office.Excel
                 , missing
                 , missing
                 , missing);
-
-            return workbook;
         }
 
         public static Excel.Worksheet GetWorkSheet(Excel.Workbook workbook, int index)
@@ -413,15 +411,13 @@ namespace X.CommLib.Office.Excel
             bool firstIsHead = true,
             bool isSecondary = false)
         {
-            SeriesInfo info = new SeriesInfo
+            return new SeriesInfo
             {
                 Title = firstIsHead ? GetCellText(workSheet, yColumn, 1) : null,
                 YValue = FullColumn(workSheet, yColumn, !firstIsHead),
                 XValue = FullColumn(workSheet, xColumn, !firstIsHead),
                 IsSecondary = isSecondary
             };
-
-            return info;
         }
 
         public static Excel.ChartObject CreateChart(Excel.Worksheet workSheet, Excel.XlChartType chartType, int yColumn, int xColumn, bool firstIsHead, int x, int y, int width, int height)
@@ -454,12 +450,12 @@ namespace X.CommLib.Office.Excel
                 var seriesCollection = chart.SeriesCollection(System.Reflection.Missing.Value) as Excel.SeriesCollection;
                 if (seriesCollection == null)
                     return;
-                if ((int)seriesCollection.Count == 0)
+                if (seriesCollection.Count == 0)
                     return;
-                var sere = chart.SeriesCollection(1) as Excel.Series;
-                if (sere == null)
+                var series = chart.SeriesCollection(1) as Excel.Series;
+                if (series == null)
                     return;
-                sere.Delete();
+                series.Delete();
             }
         }
 
@@ -467,25 +463,22 @@ namespace X.CommLib.Office.Excel
         public static RectangleF WorkSheetRectangleF(Excel.Worksheet workSheet)
         {
             Excel.Range range = AllRange(workSheet);
-            RectangleF rect = GetRectangleF(range);
-
-            return rect;
+            return GetRectangleF(range);
         }
 
 
         public static Excel.ApplicationClass OpenApplication(bool visible = true)
         {
-            var excel = new Excel.ApplicationClass() { Visible = visible };
-            return excel;
+            return new Excel.ApplicationClass() { Visible = visible };
         }
 
 
         public static void SetFont(Excel.Worksheet booksheet, string fontName, int fontSize)
         {
-            SetFont1(AllRange(booksheet), fontName, fontSize);
+            SetRangeFont(AllRange(booksheet), fontName, fontSize);
         }
 
-        private static void SetFont1(Excel.Range range, string fontName, int fontSize)
+        private static void SetRangeFont(Excel.Range range, string fontName, int fontSize)
         {
             range.Font.Name = fontName;
             range.Font.Size = fontSize;
