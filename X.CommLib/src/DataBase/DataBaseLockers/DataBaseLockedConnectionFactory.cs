@@ -23,8 +23,7 @@ namespace X.CommLib.DataBase.DataBaseLockers
         public BradeNiaDataLockedBaseConnection<T> CreateConnection(bool createReadLock)
         {
             T connection = CreateConnection();
-            return
-                new BradeNiaDataLockedBaseConnection<T>(connection, _dataBaseLockerFactory, createReadLock);
+            return new BradeNiaDataLockedBaseConnection<T>(connection, _dataBaseLockerFactory, createReadLock);
         }
 
         /// <summary>
