@@ -210,9 +210,13 @@ namespace X.CommLib.Tests
                 _tool.CreateTable(connection, "T", new[] { new DataColumn("Name", typeof(string)), new DataColumn("NickName", typeof(string)) }, new[] { "Name" });
                 _tool.CreateIndex(connection, "IX_Name", "T", new[] { "Name" });
                 _tool.ChangeColumnName(connection, "T", new KeyValuePair<string, string>("Name", "Title"));
+                // A table made by plain SQL names the column bare.
+                _tool.ExecuteNonQuery(connection, "CREATE TABLE S (Name TEXT, Qty INT, QtyNote TEXT DEFAULT 'Qty'); INSERT INTO S VALUES ('a', 3, 'x')");
+                _tool.ChangeColumnName(connection, "S", new KeyValuePair<string, string>("Qty", "Amount"));
             }
             using (var connection = Connect())
             {
+                Assert.Equal(3L, _tool.ExecuteScalar((DbConnection)connection, "SELECT SUM(Amount) FROM S WHERE QtyNote = 'x'"));
                 Assert.Equal(new[] { "Id", "FullName", "Age", "Born" }, _tool.GetTableColumnInfos(connection, "People").Select(c => c.Name));
                 Assert.Equal(new[] { "Title", "NickName" }, _tool.GetTableColumnInfos(connection, "T").Select(c => c.Name));
                 Assert.Equal("a", _tool.ExecuteScalar((DbConnection)connection, "SELECT FullName FROM People"));

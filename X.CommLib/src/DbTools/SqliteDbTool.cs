@@ -32,7 +32,7 @@ namespace X.CommLib.DbTools
             }
         }
         /// <summary>
-        /// sqlite不支持修改列名，所以这里只能修改数据库常量的字段名
+        /// 用ALTER TABLE ... RENAME COLUMN修改列名，表的索引随之修改
         /// </summary>
         /// <param name="connection"></param>
         /// <param name="tableName"></param>
@@ -45,15 +45,14 @@ namespace X.CommLib.DbTools
                 return 0;
             }
             var sbdSql = new StringBuilder();
-            // Editing sqlite_master is only allowed while writable_schema is on. It is turned back
-            // off at the end of the same batch.
+            // writable_schema is on while the columns are renamed and turned back off at the end
+            // of the same batch.
             sbdSql.AppendLine("PRAGMA writable_schema=1;");
             foreach (var col in columnsName)
             {
-                // Only the name as this tool quotes it, [Name] in a column and "Name" in the
-                // primary key, is replaced, so the same text inside other names, types or
-                // defaults stays. The table's indexes name the column too, so they change with it.
-                var colNameSql=string.Format("UPDATE sqlite_master SET SQL=REPLACE(REPLACE(SQL, '{0}', '{1}'), '{2}', '{3}') WHERE tbl_name='{4}' COLLATE NOCASE ;", QuoteLiteral(FormatColumnName(col.Key)),QuoteLiteral(FormatColumnName(col.Value)),QuoteLiteral(FormatPrimaryKeyName(col.Key)),QuoteLiteral(FormatPrimaryKeyName(col.Value)),QuoteLiteral(tableName));
+                // SQLite renames the column however the table's SQL spells it, leaves the same text
+                // inside other names, types or defaults alone, and changes the indexes with it.
+                var colNameSql=string.Format("ALTER TABLE {0} RENAME COLUMN {1} TO {2};", FormatColumnName(tableName),FormatColumnName(col.Key),FormatColumnName(col.Value));
                 sbdSql.AppendLine(colNameSql);
             }
             sbdSql.AppendLine("PRAGMA writable_schema=0;");
