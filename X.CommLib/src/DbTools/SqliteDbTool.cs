@@ -71,14 +71,6 @@ namespace X.CommLib.DbTools
         }
 
         /// <summary>
-        /// Doubles single quotes for use inside a '...' literal. Null stays null.
-        /// </summary>
-        private static string QuoteLiteral(string value)
-        {
-            return value == null ? null : value.Replace("'", "''");
-        }
-       
-        /// <summary>
         /// 修改数据库密码
         /// </summary>
         /// <param name="connection"></param>
